@@ -1,0 +1,11 @@
+namespace Haruspis.Models;
+
+/// <summary>
+/// A game's heading in the library sidebar; not selectable.
+/// </summary>
+public sealed class ModMenuSectionHeader
+{
+    public string Title { get; set; } = string.Empty;
+    public string GameId { get; set; } = string.Empty;
+    public bool HasUpdate { get; set; }
+}
