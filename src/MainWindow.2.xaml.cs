@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Net.WebSockets;
 using System.Text.Json;
-using Haruspis.Converters;
 using Haruspis.Models;
 using Haruspis.Platform;
 using Haruspis.Services;

@@ -9,7 +9,6 @@ using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Haruspis.Helpers;
 using Haruspis.Models;
 using Haruspis.Services;
 using Haruspis.Views;
@@ -139,7 +138,7 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
         {
             // Runs off the UI thread because removal touches the file system. On failure the menu
             // and preferences are left untouched.
-            await Task.Run(() => _modService.UninstallMod(modToUninstall));
+            await Task.Run(() => _installService.RemoveInstall(modToUninstall));
         }
         catch (Exception ex)
         {

@@ -2,18 +2,124 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Net.Http;
 using Haruspis.Models;
+using Haruspis.Services;
+using Haruspis.UI.Infrastructure;
+using Haruspis.UI.Infrastructure.Paths;
+using Haruspis.UI.Infrastructure.System;
+using Haruspis.UI.Shell.Controllers;
+using Haruspis.ViewModels;
+using Haruspis.Views;
+using Microsoft.Extensions.Configuration;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
+using Serilog;
 using Windows.Foundation;
 
 namespace Haruspis;
 
 public sealed partial class MainWindow
 {
+    private static readonly ILogger Logger = Log.ForContext<MainWindow>();
+
+    private readonly RuntimeOptions _runtimeOptions;
+    private readonly IConfiguration _configuration;
+    private readonly PreferencesService _preferencesService = new();
+    private Preferences _preferences;
+    private readonly PlaytimeService _playtimeService = new();
+    private readonly ModMetadataService _metadataService = new();
+    private readonly ModInstallService _installService = new();
+    private readonly PlayerColorService _playerColorService = new();
+    private readonly ManifestChecksumService _manifestChecksumService = new();
+    private readonly LocalModScanner _localModScanner;
+    private readonly SupabaseOptions _supabaseOptions;
+    private readonly ISupabaseService _supabaseService;
+    private readonly SupabaseMappingService _supabaseMappingService;
+    private readonly WorkshopViewModel _workshopViewModel = new();
+    private readonly WorkshopCoordinator _workshopCoordinator;
+    private readonly HttpClient _httpClient = new();
+    private readonly MainWindowViewModel _viewModel = new();
+    private readonly AppUpdatesController _updatesController;
+    private readonly SetupPage _setupPage;
+    private SettingsPage? _settingsPage;
+    private PreferencesWindow? _preferencesWindow;
+    private readonly List<GameMenuItem> _menuItems = new();
+    private ModEntry? _selectedMod;
+    private string _activeSection = "home";
+    private bool _navigationLocked;
+    private bool _suppressNavigationLock;
+    private bool _setupInProgress;
+    private bool _installedModsDeduped;
+    private bool _startSequenceStarted;
+    private Brush? _defaultAppBackgroundBrush;
+    private string? _pendingBackdropUri;
+    /// <summary>
+    /// The first game's platform as last applied; ApplyPreferences hands it on as the previous one.
+    /// </summary>
+    private string _appliedHaloWars1Platform;
+
+    private bool IsOfflineMode => _runtimeOptions.OfflineMode;
+
+    public MainWindow(RuntimeOptions options)
+    {
+        InitializeComponent();
+        _runtimeOptions = options;
+        _configuration = AppConfiguration.Load(AppContext.BaseDirectory, options.EnvironmentName);
+        // Loaded here rather than on Activated, because the area parts read them while they initialize.
+        _preferences = _preferencesService.Load();
+        _appliedHaloWars1Platform = _preferences.HaloWars1Platform;
+        _localModScanner = new LocalModScanner(_metadataService);
+        _supabaseOptions = AppConfiguration.ReadSupabaseOptions(_configuration);
+        // Created offline too, so no caller needs a null check; offline nothing calls it.
+        _supabaseService = new SupabaseService(_supabaseOptions, new SecureStorageService("Haruspis"), ExternalUriLauncher.LaunchAsync);
+        _supabaseMappingService = new SupabaseMappingService(_supabaseOptions);
+        _workshopCoordinator = new WorkshopCoordinator(
+            _supabaseService, _supabaseOptions, _supabaseMappingService, _workshopViewModel, IsBaseGame);
+        // Velopack reports progress off the UI thread, so the status calls are queued onto it.
+        _updatesController = new AppUpdatesController(
+            _configuration["Updates:FeedUrl"],
+            () => IsOfflineMode,
+            (message, percent) => DispatcherQueue.TryEnqueue(() => ShowAppUpdateStatus(message, percent)),
+            () => DispatcherQueue.TryEnqueue(HideAppUpdateStatus),
+            ConfirmAppUpdateRestartAsync);
+        _defaultAppBackgroundBrush = AppRootGrid.Background;
+
+        _setupPage = new SetupPage(_preferencesService, this);
+        _setupPage.SetupCompleted += (_, saved) =>
+        {
+            ApplyPreferences(saved);
+            HideSetupTab();
+        };
+        if (SetupView.FindName("SetupHost") is ContentPresenter setupHost)
+        {
+            setupHost.Content = _setupPage;
+        }
+
+        InitializeLibrary();
+        InitializePlayerColors();
+        InitializeLookingToPlay();
+        InitializeWorkshop();
+        InitializeCreator();
+
+        HomeView.OpenPreferencesRequested += (_, _) => OpenPreferencesWindow();
+        LibraryView.EmptyMenuPreferencesRequested += (_, _) => ShowSetupTab();
+        LibraryView.SettingsRequested += async (_, _) => await NavigateToSectionAsync("settings", initiatedByUser: true);
+        if (IsOfflineMode)
+        {
+            WorkshopNavItem.IsEnabled = false;
+            CreatorNavItem.IsEnabled = false;
+            ModerationNavItem.IsEnabled = false;
+            SetStatus("Offline mode: the Workshop, Creator and Moderation sections are unavailable.");
+        }
+
+        Activated += MainWindow_Activated;
+        Closed += MainWindow_Closed;
+    }
+
     /// <summary>
     /// Removes a mod from its parent game menu entry and re-renders the sidebar.
     /// </summary>
@@ -749,5 +855,405 @@ public sealed partial class MainWindow
         {
             UpdateSelectedMod(mod);
         }
+    }
+
+    /// <summary>
+    /// Runs the start sequence once the window is first activated and its content is loaded, so
+    /// dialogs have a XamlRoot.
+    /// </summary>
+    private void MainWindow_Activated(object sender, WindowActivatedEventArgs args)
+    {
+        if (_startSequenceStarted)
+        {
+            return;
+        }
+
+        _startSequenceStarted = true;
+        if (AppRootGrid.IsLoaded)
+        {
+            RunStartSequence();
+            return;
+        }
+
+        void OnLoaded(object s, RoutedEventArgs e)
+        {
+            AppRootGrid.Loaded -= OnLoaded;
+            RunStartSequence();
+        }
+
+        AppRootGrid.Loaded += OnLoaded;
+    }
+
+    private async void RunStartSequence()
+    {
+        try
+        {
+            DeduplicateInstalledMods();
+            SyncInstalledFromMetadata();
+            BuildMenu();
+            var lastSelectedModId = _preferences.LastSelectedModId;
+            if (!TryRestoreSelectedMod())
+            {
+                SelectLibraryBaseMod();
+            }
+
+            if (!_preferences.WelcomeSeen)
+            {
+                await EnsureFirstRunSetupAsync();
+                _appliedHaloWars1Platform = _preferences.HaloWars1Platform;
+            }
+            else
+            {
+                RequestAppUpdateCheck();
+            }
+
+            var startSection = _preferences.PreferredStartPage switch
+            {
+                "Library" => "library",
+                "Workshop" or "Discover" => "workshop",
+                _ => "home",
+            };
+            await NavigateToSectionAsync(startSection);
+            if (!IsOfflineMode)
+            {
+                await RefreshWorkshopAsync(true);
+                // The base games' entries come with the workshop, so a base game selected last time
+                // is found only now.
+                if (_selectedMod == null)
+                {
+                    _preferences.LastSelectedModId = lastSelectedModId;
+                    if (!TryRestoreSelectedMod())
+                    {
+                        SelectLibraryBaseMod();
+                    }
+                }
+
+                // The workshop refuses to open until its first refresh has made it available.
+                if (startSection == "workshop" && _activeSection == "home")
+                {
+                    await NavigateToSectionAsync(startSection);
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            Logger.Error(ex, "Start sequence failed");
+        }
+    }
+
+    private void MainWindow_Closed(object sender, WindowEventArgs args)
+    {
+        (_supabaseService as IDisposable)?.Dispose();
+        _httpClient.Dispose();
+    }
+
+    /// <summary>
+    /// Finds a named element in the window, in the section controls' own name scopes, or anywhere
+    /// in the visual tree (pages hosted in code).
+    /// </summary>
+    private T? GetControl<T>(string name) where T : class
+    {
+        if (Content is not FrameworkElement root)
+        {
+            return null;
+        }
+
+        if (root.FindName(name) is T direct)
+        {
+            return direct;
+        }
+
+        FrameworkElement[] sections = [HomeView, LibraryView, WorkshopView, SettingsView, SetupView, CreatorView, ModerationView];
+        return sections.Select(section => section.FindName(name)).OfType<T>().FirstOrDefault()
+            ?? FindInVisualTree<T>(root, name);
+    }
+
+    private static T? FindInVisualTree<T>(DependencyObject parent, string name) where T : class
+    {
+        for (var i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            var child = VisualTreeHelper.GetChild(parent, i);
+            if (child is FrameworkElement element)
+            {
+                if (element.Name == name && element is T match)
+                {
+                    return match;
+                }
+
+                if (element is UserControl && element.FindName(name) is T scoped)
+                {
+                    return scoped;
+                }
+            }
+
+            if (FindInVisualTree<T>(child, name) is T nested)
+            {
+                return nested;
+            }
+        }
+
+        return null;
+    }
+
+    private void SavePreferences()
+    {
+        _preferencesService.Save(_preferences);
+    }
+
+    private void SetStatus(string message)
+    {
+        Logger.Information("Status: {Message}", message);
+        StatusText.Text = message;
+    }
+
+    private ContentDialog CreateThemedDialog()
+    {
+        return new ContentDialog
+        {
+            XamlRoot = Content.XamlRoot,
+            Style = Application.Current.Resources["DefaultContentDialogStyle"] as Style,
+            RequestedTheme = string.Equals(_preferences.Theme, "Light", StringComparison.OrdinalIgnoreCase)
+                ? ElementTheme.Light
+                : ElementTheme.Dark,
+        };
+    }
+
+    private async Task<bool> ConfirmAppUpdateRestartAsync(string version)
+    {
+        var dialog = CreateThemedDialog();
+        dialog.Title = "Update ready";
+        dialog.Content = $"Haruspis {version} has been downloaded. Restart now to finish the update?";
+        dialog.PrimaryButtonText = "Restart";
+        dialog.CloseButtonText = "Later";
+        return await dialog.ShowAsync() == ContentDialogResult.Primary;
+    }
+
+    /// <summary>
+    /// The one place saved preferences take effect, for the Settings page, the setup tab and the
+    /// Preferences window alike.
+    /// </summary>
+    private void ApplyPreferences(Preferences saved)
+    {
+        var previousPlatform = _appliedHaloWars1Platform;
+        _preferences = saved;
+        _appliedHaloWars1Platform = saved.HaloWars1Platform;
+        _installedModsDeduped = false;
+        DeduplicateInstalledMods();
+        ApplyHaloWars1PlatformPreference(previousPlatform);
+        _discordService.ApplyPreferences(_preferences.DiscordStatusEnabled);
+        BuildMenu(forceRefresh: true);
+        // The selection is looked up again in the rebuilt menu, where a disabled game's mods are gone.
+        _selectedMod = null;
+        if (!TryRestoreSelectedMod())
+        {
+            SelectLibraryBaseMod();
+        }
+
+        ToggleUpdateInfoBar(_menuItems.Sum(game => game.Mods.Count(mod => mod.HasUpdate)));
+    }
+
+    private Task ShowSettingsAsync()
+    {
+        if (_settingsPage == null)
+        {
+            _settingsPage = new SettingsPage(_preferencesService, this);
+            _settingsPage.PreferencesSaved += (_, saved) => ApplyPreferences(saved);
+            _settingsPage.ScanRequested += async (_, folder) => await ScanModsFolderAsync(folder);
+            if (SettingsView.FindName("SettingsHost") is ContentPresenter host)
+            {
+                host.Content = _settingsPage;
+            }
+        }
+
+        _settingsPage.LoadPreferences(_preferences);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// The window saves through the service and closes itself, so on Closed the stored preferences
+    /// are applied; they are unchanged when it was closed without saving.
+    /// </summary>
+    private void OpenPreferencesWindow()
+    {
+        if (_preferencesWindow != null)
+        {
+            _preferencesWindow.Activate();
+            return;
+        }
+
+        _preferencesWindow = new PreferencesWindow(_preferencesService) { Preferences = _preferencesService.Load() };
+        _preferencesWindow.Closed += (_, _) =>
+        {
+            _preferencesWindow = null;
+            ApplyPreferences(_preferencesService.Load());
+        };
+        _preferencesWindow.Activate();
+    }
+
+    /// <summary>
+    /// Merges installed records that describe the same mod, once per loaded preferences.
+    /// </summary>
+    private void DeduplicateInstalledMods()
+    {
+        if (_installedModsDeduped)
+        {
+            return;
+        }
+
+        _installedModsDeduped = true;
+        var kept = new List<ModEntry>();
+        foreach (var mod in _preferences.InstalledMods)
+        {
+            var match = kept.FirstOrDefault(entry => IsSameInstalledMod(entry, mod));
+            if (match == null)
+            {
+                kept.Add(mod);
+            }
+            else
+            {
+                MergeInstalledMod(match, mod);
+            }
+        }
+
+        if (kept.Count != _preferences.InstalledMods.Count)
+        {
+            Logger.Information("Merged {Count} duplicate installed mod records", _preferences.InstalledMods.Count - kept.Count);
+            _preferences.InstalledMods = kept;
+            SavePreferences();
+        }
+    }
+
+    private ModEntry? FindInstalledModMatch(ModEntry mod)
+    {
+        return _preferences.InstalledMods.FirstOrDefault(entry => IsSameInstalledMod(entry, mod));
+    }
+
+    /// <summary>
+    /// The same id, or the same install folder (a mod found by a scan under another id).
+    /// </summary>
+    private static bool IsSameInstalledMod(ModEntry a, ModEntry b)
+    {
+        if (!string.IsNullOrWhiteSpace(a.Id) && a.Id.Equals(b.Id, StringComparison.OrdinalIgnoreCase))
+        {
+            return true;
+        }
+
+        var pathA = ModsPathService.Normalize(a.InstallPath);
+        return pathA.Length > 0 && pathA.Equals(ModsPathService.Normalize(b.InstallPath), StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// Fills the target's blank fields from the source; returns whether anything changed.
+    /// </summary>
+    private static bool MergeInstalledMod(ModEntry target, ModEntry source)
+    {
+        var changed = false;
+        string Fill(string current, string incoming)
+        {
+            if (!string.IsNullOrWhiteSpace(current) || string.IsNullOrWhiteSpace(incoming))
+            {
+                return current;
+            }
+
+            changed = true;
+            return incoming;
+        }
+
+        target.Name = Fill(target.Name, source.Name);
+        target.Slug = Fill(target.Slug, source.Slug);
+        target.Game = Fill(target.Game, source.Game);
+        target.Platform = Fill(target.Platform, source.Platform);
+        target.Description = Fill(target.Description, source.Description);
+        target.Creator = Fill(target.Creator, source.Creator);
+        target.HomepageUrl = Fill(target.HomepageUrl, source.HomepageUrl);
+        target.BannerUrl = Fill(target.BannerUrl, source.BannerUrl);
+        target.IconUrl = Fill(target.IconUrl, source.IconUrl);
+        target.DownloadUrl = Fill(target.DownloadUrl, source.DownloadUrl);
+        target.PatchFeedUrl = Fill(target.PatchFeedUrl, source.PatchFeedUrl);
+        target.Version = Fill(target.Version, source.Version);
+        target.InstalledVersion = Fill(target.InstalledVersion, source.InstalledVersion);
+        target.InstallPath = Fill(target.InstallPath, source.InstallPath);
+        target.MetadataPath = Fill(target.MetadataPath, source.MetadataPath);
+        if (target.Flags.Count == 0 && source.Flags.Count > 0)
+        {
+            target.Flags = source.Flags.ToList();
+            changed = true;
+        }
+
+        return changed;
+    }
+
+    /// <summary>
+    /// The version on disk: the recorded installed version, else the version the entry carries.
+    /// </summary>
+    private static string ResolveInstalledVersion(ModEntry mod)
+    {
+        return string.IsNullOrWhiteSpace(mod.InstalledVersion) ? mod.Version : mod.InstalledVersion;
+    }
+
+    private bool IsGameEnabled(string game)
+    {
+        return game.Contains('2', StringComparison.Ordinal) ? _preferences.PlaysHaloWars2 : _preferences.PlaysHaloWars1;
+    }
+
+    /// <summary>
+    /// Builds a game menu per enabled game; without forceRefresh a menu already built is only drawn
+    /// again.
+    /// </summary>
+    private void BuildMenu(bool forceRefresh = false)
+    {
+        if (forceRefresh || _menuItems.Count == 0)
+        {
+            _menuItems.Clear();
+            if (_preferences.PlaysHaloWars1)
+            {
+                var platform = string.IsNullOrWhiteSpace(_preferences.HaloWars1Platform) ? null : _preferences.HaloWars1Platform;
+                _menuItems.Add(CreateGameMenu("Halo Wars 1", "hw1", platform));
+            }
+
+            if (_preferences.PlaysHaloWars2)
+            {
+                _menuItems.Add(CreateGameMenu("Halo Wars 2", "hw2"));
+            }
+        }
+
+        RenderMenu();
+    }
+
+    /// <summary>
+    /// Shows the menu in the library sidebar as one flat list: each game's header, then its entries.
+    /// </summary>
+    private void RenderMenu()
+    {
+        var modsList = GetControl<ListView>("ModsList");
+        var placeholder = GetControl<FrameworkElement>("EmptyMenuPlaceholder");
+        if (placeholder != null)
+        {
+            placeholder.Visibility = _menuItems.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        if (modsList == null)
+        {
+            return;
+        }
+
+        var items = new List<object>();
+        foreach (var game in _menuItems)
+        {
+            items.Add(new ModMenuSectionHeader { Title = game.DisplayName, GameId = game.Id, HasUpdate = game.HasUpdate });
+            items.AddRange(game.Mods);
+        }
+
+        modsList.ItemsSource = items;
+        // The rebuilt entries are new copies, so the selection moves to the copy with the same id.
+        var selected = _selectedMod == null
+            ? null
+            : items.OfType<ModEntry>().FirstOrDefault(mod => mod.Id.Equals(_selectedMod.Id, StringComparison.OrdinalIgnoreCase));
+        if (selected != null)
+        {
+            _selectedMod = selected;
+        }
+
+        modsList.SelectedItem = selected;
     }
 }

@@ -306,14 +306,15 @@ public sealed class ManifestChecksumService
     }
 
     /// <summary>
-    /// Combines the hashes in the order given, so callers must pass them in a stable order.
+    /// Combines the hashes in the order given, so callers must pass them in a stable order. An
+    /// entry with an error has no hash and counts as an empty line.
     /// </summary>
-    private static string ComputeAggregateHash(IEnumerable<string> hashes)
+    private static string ComputeAggregateHash(IEnumerable<string?> hashes)
     {
         using var incrementalHash = IncrementalHash.CreateHash(HashAlgorithmName.SHA1);
         foreach (var hash in hashes)
         {
-            var bytes = Encoding.UTF8.GetBytes(hash);
+            var bytes = Encoding.UTF8.GetBytes(hash ?? string.Empty);
             incrementalHash.AppendData(bytes);
             // A newline byte follows each hash so that entry boundaries count toward the result.
             // Two 40-character file hashes feed 82 bytes into the aggregate.

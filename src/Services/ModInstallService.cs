@@ -32,7 +32,7 @@ namespace Haruspis.Services
             "Haruspis",
             "HaloWars2",
             "Backup");
-        private static readonly string HiddenHw1ModRoot = Path.Combine(
+        internal static readonly string HiddenHw1ModRoot = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Haruspis",
             "Hidden",
@@ -235,7 +235,8 @@ namespace Haruspis.Services
         {
             using var archive = ZipFile.OpenRead(zipPath);
             Directory.CreateDirectory(destination);
-            var root = Path.GetFullPath(destination);
+            // The separator keeps a sibling folder that shares the name's prefix outside the root.
+            var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(destination)) + Path.DirectorySeparatorChar;
 
             var entries = archive.Entries.Where(e => !string.IsNullOrWhiteSpace(e.FullName)).ToList();
             // The total is the sum of uncompressed sizes, so percent follows bytes written:
@@ -840,11 +841,12 @@ namespace Haruspis.Services
                 if (File.Exists(manifestPath))
                 {
                     var content = File.ReadAllText(manifestPath);
-                    // The manifest holds the ModData subfolder when one exists, so the comparison
-                    // must resolve the same way WriteManifest did. A mismatch leaves the manifest
-                    // untouched, so removing one mod never clears another mod's entry.
-                    var expected = ResolveModDataPath(mod.InstallPath ?? string.Empty);
-                    if (string.Equals(content, expected, StringComparison.OrdinalIgnoreCase))
+                    // The manifest holds the ModData subfolder when one existed; the folder is
+                    // already deleted here, so both forms are accepted. A mismatch leaves the
+                    // manifest untouched, so removing one mod never clears another mod's entry.
+                    var expected = mod.InstallPath ?? string.Empty;
+                    if (string.Equals(content, expected, StringComparison.OrdinalIgnoreCase) ||
+                        string.Equals(content, Path.Combine(expected, "ModData"), StringComparison.OrdinalIgnoreCase))
                     {
                         Logger.Information("Clearing Halo Wars 1 manifest because it pointed to removed mod {ModName}", mod.Name);
                         File.WriteAllText(manifestPath, string.Empty);

@@ -22,7 +22,7 @@ public class SecureStorageService
     /// Save a credential. The username is typically a logical key like "access_token"
     /// and the password is the actual secret value.
     /// </summary>
-    public void Save(string key, string value)
+    public virtual void Save(string key, string value)
     {
         // All errors are swallowed, so a failed save leaves no trace and callers cannot tell it
         // failed.
@@ -53,7 +53,7 @@ public class SecureStorageService
     /// <summary>
     /// Retrieve a credential value by key. Returns null if not found.
     /// </summary>
-    public string? Get(string key)
+    public virtual string? Get(string key)
     {
         // Retrieve throws for a missing key, so null covers both "not found" and any vault error.
         try
@@ -70,7 +70,7 @@ public class SecureStorageService
     /// <summary>
     /// Delete a credential by key.
     /// </summary>
-    public void Delete(string key)
+    public virtual void Delete(string key)
     {
         try
         {

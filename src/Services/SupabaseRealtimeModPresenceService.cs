@@ -892,7 +892,7 @@ public sealed class SupabaseRealtimeModPresenceService : IDisposable
         return topic[RealtimeTopicPrefix.Length..];
     }
 
-    private static string? NormalizeModId(string? modId)
+    internal static string? NormalizeModId(string? modId)
     {
         if (string.IsNullOrWhiteSpace(modId))
         {

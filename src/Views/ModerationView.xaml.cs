@@ -7,6 +7,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Windows.System;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace Haruspis.Views;
 
@@ -22,7 +23,7 @@ public sealed partial class ModerationView : UserControl
     public ModerationView()
     {
         InitializeComponent();
-        _searchDebounceTimer = DispatcherQueue.GetForCurrentThread().CreateTimer();
+        _searchDebounceTimer = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread().CreateTimer();
         _searchDebounceTimer.Interval = TimeSpan.FromMilliseconds(350);
         _searchDebounceTimer.Tick += (_, _) =>
         {

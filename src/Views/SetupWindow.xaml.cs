@@ -4,6 +4,7 @@ using Haruspis.Services;
 using Haruspis.UI.Infrastructure.System;
 using Haruspis.UI.Infrastructure.Paths;
 using Windows.Storage;
+using Microsoft.UI;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

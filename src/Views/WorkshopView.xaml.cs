@@ -3,6 +3,7 @@ using Microsoft.UI.Composition;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Hosting;
+using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using System.Numerics;
 using Windows.UI;
@@ -44,14 +45,9 @@ namespace Haruspis.Views
 
         private void WorkshopCardImage_ImageOpened(object sender, RoutedEventArgs e)
         {
-            if (sender is Microsoft.UI.Xaml.Controls.Image image)
-            {
-                // Each card template holds two images that share this handler, and every one of
-                // them unsubscribes after its first open. Even so, both images of one card can
-                // still fade the backdrop in, one after the other.
-                image.ImageOpened -= WorkshopCardImage_ImageOpened;
-            }
-
+            // Each card template holds two images that share this handler, so both images of one
+            // card fade the backdrop in. The handler stays subscribed: a recycled card loads new
+            // images after each filter change, and each of them must be counted by listeners.
             // Climbs from the opened image to an enclosing element so that FindName can reach the
             // CardBackdrop and CardOverlay borders declared beside it in the card template.
             var container = FindAncestor<Microsoft.UI.Xaml.FrameworkElement>(sender as Microsoft.UI.Xaml.DependencyObject ?? null);
@@ -169,6 +165,20 @@ namespace Haruspis.Views
             opacityAnimation.Duration = TimeSpan.FromSeconds(2.6);
             opacityAnimation.IterationBehavior = AnimationIterationBehavior.Forever;
             dropShadow.StartAnimation(nameof(Microsoft.UI.Composition.DropShadow.Opacity), opacityAnimation);
+        }
+
+        /// <summary>
+        /// The nearest visual parent of start that is a T, or null.
+        /// </summary>
+        private static T? FindAncestor<T>(DependencyObject? start) where T : DependencyObject
+        {
+            var current = start == null ? null : VisualTreeHelper.GetParent(start);
+            while (current != null && current is not T)
+            {
+                current = VisualTreeHelper.GetParent(current);
+            }
+
+            return current as T;
         }
 
         /// <summary>

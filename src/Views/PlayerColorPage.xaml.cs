@@ -5,9 +5,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Numerics;
 using System.Runtime.InteropServices;
-using Windows.Graphics;
 using Microsoft.UI.Composition;
-using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Hosting;
@@ -15,18 +13,23 @@ using Microsoft.UI.Xaml.Media;
 using Haruspis.Models;
 using Haruspis.Services;
 using Haruspis.ViewModels.PlayerColors;
-using WinRT.Interop;
 
 namespace Haruspis.Views;
 
-public sealed partial class PlayerColorEditorWindow : Window
+public sealed partial class PlayerColorPage : UserControl
 {
-    private readonly ModEntry _mod;
     /// <summary>
-    /// Passed to the service on every save; this window never opens or writes the colors file
+    /// Raised by the Close button; the host hides the page.
+    /// </summary>
+    public event EventHandler? CloseRequested;
+
+    // Both are set by SetContext before any load.
+    private ModEntry _mod = null!;
+    /// <summary>
+    /// Passed to the service on every save; this page never opens or writes the colors file
     /// itself.
     /// </summary>
-    private readonly PlayerColorService _playerColorService;
+    private PlayerColorService _playerColorService = null!;
     /// <summary>
     /// Bound to PlayersList and kept in ascending Number order by LoadData; ApplyToAll and both
     /// save paths walk it in that order.
@@ -35,7 +38,7 @@ public sealed partial class PlayerColorEditorWindow : Window
     private readonly ObservableCollection<CivMappingViewModel> _civMappings = new();
     /// <summary>
     /// Exposed publicly because each civ ComboBox binds to it through RootGrid.DataContext, which
-    /// the constructor sets to this window.
+    /// the constructor sets to this page.
     /// </summary>
     public ObservableCollection<ColorOption> ColorOptions => _colorOptions;
     private readonly ObservableCollection<ColorOption> _colorOptions = new();
@@ -71,29 +74,44 @@ public sealed partial class PlayerColorEditorWindow : Window
     /// </summary>
     private static readonly Windows.UI.Color TransparentColor = Windows.UI.Color.FromArgb(0, 0, 0, 0);
 
-    public PlayerColorEditorWindow(ModEntry mod, PlayerColorService playerColorService)
+    public PlayerColorPage()
     {
         InitializeComponent();
-        _mod = mod;
-        _playerColorService = playerColorService;
         // Must precede any binding evaluation: the civ ComboBoxes find ColorOptions through
         // RootGrid's DataContext.
         RootGrid.DataContext = this;
-        InitializeWindowSizing();
         BuildPalette();
         // Runs before Loaded, when SpartanMaskHost has no size; the SizeChanged handler and
         // UpdateSpartanMaskColor size the visual later.
         InitializeSpartanMask();
-        // Data loads on Loaded instead of here so the named controls are laid out before their
-        // items and selection are set.
+        // Data loads in SetContext, or on Loaded when SetContext comes first, so the named
+        // controls are laid out before their items and selection are set.
         if (Content is FrameworkElement content)
         {
             content.Loaded += OnLoaded;
         }
     }
 
+    /// <summary>
+    /// Points the page at a mod and loads its colors; called each time the page is shown.
+    /// </summary>
+    public void SetContext(ModEntry mod, PlayerColorService playerColorService)
+    {
+        _mod = mod;
+        _playerColorService = playerColorService;
+        if (IsLoaded)
+        {
+            OnLoaded(this, new RoutedEventArgs());
+        }
+    }
+
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
+        if (_mod is null)
+        {
+            return;
+        }
+
         HeaderTitle.Text = $"Player colors for {_mod.DisplayName}";
         LoadData();
     }
@@ -344,7 +362,7 @@ public sealed partial class PlayerColorEditorWindow : Window
 
     private void Close_Click(object sender, RoutedEventArgs e)
     {
-        Close();
+        CloseRequested?.Invoke(this, EventArgs.Empty);
     }
 
     private void ApplyCustomColor(Windows.UI.Color color)
@@ -572,24 +590,5 @@ public sealed partial class PlayerColorEditorWindow : Window
             Minimap = entry.Minimap,
             Ui = entry.Ui
         };
-    }
-
-    private void InitializeWindowSizing()
-    {
-        var appWindow = GetAppWindow();
-        if (appWindow is null)
-        {
-            return;
-        }
-
-        // Fixed starting size in pixels; skipped when no AppWindow is found for the handle.
-        appWindow.Resize(new SizeInt32(1080, 820));
-    }
-
-    private AppWindow? GetAppWindow()
-    {
-        var hwnd = WindowNative.GetWindowHandle(this);
-        var windowId = Microsoft.UI.Win32Interop.GetWindowIdFromWindow(hwnd);
-        return AppWindow.GetFromWindowId(windowId);
     }
 }

@@ -1,0 +1,228 @@
+using System.Collections.Concurrent;
+using System.Net;
+using Haruspis.Models;
+using Haruspis.Services;
+using Haruspis.UI.Shell.Controllers;
+using Haruspis.ViewModels;
+using Serilog;
+using SupabaseStandIn;
+
+namespace Haruspis.Tests;
+
+/// <summary>
+/// The app's Supabase client and the classes on top of it, against the Supabase stand-in started
+/// on a free loopback port for each test.
+/// </summary>
+public sealed class SupabaseTests : IAsyncLifetime
+{
+    private static readonly Guid AgeOfReach = Guid.Parse("d0000000-0000-4000-8000-000000000001");
+    private static readonly Guid BlitzRedux = Guid.Parse("d0000000-0000-4000-8000-000000000003");
+    private static readonly Guid Hw2 = Guid.Parse("6f1c2a52-1d0b-4c1e-9a57-3d3f1f1a0002");
+
+    private readonly HttpClient _browser = new();
+    private StandInServer _server = null!;
+
+    public async Task InitializeAsync() => _server = await StandInServer.StartAsync();
+
+    public async Task DisposeAsync()
+    {
+        _browser.Dispose();
+        await _server.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task WorkshopRefreshFiltersSortsHidesInstalledAndHighlightsPopular()
+    {
+        var viewModel = new WorkshopViewModel { SelectedFilter = "Halo Wars 1", SelectedSortMode = "Sort by Name" };
+        var coordinator = NewCoordinator(NewService(), viewModel);
+        WorkshopRefreshResult? refreshed = null;
+        WorkshopFilterResult? shown = null;
+        coordinator.WorkshopRefreshed += (_, result) => refreshed = result;
+        coordinator.WorkshopFilterApplied += (_, result) => shown = result;
+
+        await coordinator.RefreshWorkshopAsync(fromStartup: true);
+
+        Assert.Equal((3, 2, true, false), (refreshed!.ModCount, refreshed.BaseGameCount, refreshed.IsAvailable, refreshed.HasError));
+        Assert.Equal(["Age of Reach", "Covenant Rebalance"], shown!.Mods.Select(m => m.Name));
+        Assert.True(shown.Mods[0].IsPopular);
+        Assert.Equal("1.1.0", shown.Mods[0].Version);
+
+        shown.Mods[0].SetInstalled(true);
+        viewModel.HideInstalled = true;
+        coordinator.ApplyWorkshopFilter();
+
+        Assert.Equal(["Covenant Rebalance"], shown.Mods.Select(m => m.Name));
+        Assert.True(shown.Mods[0].IsPopular);
+    }
+
+    [Fact]
+    public async Task SignInAndOutThroughAuthController()
+    {
+        var storage = new MemoryStorage();
+        var service = NewService(storage);
+        var coordinator = NewCoordinator(service);
+        var statuses = new List<string>();
+        var signedOut = false;
+        var controller = new AuthController(
+            Log.Logger, service, coordinator, () => false, () => true, () => coordinator.MyMods.Count, statuses.Add,
+            () => Task.CompletedTask, () => Task.CompletedTask, () => Task.CompletedTask, () => { }, _ => { }, () => signedOut = true);
+
+        await controller.SignInAsync();
+
+        Assert.Equal("Signed in. You can now manage your mods.", statuses.Last());
+        Assert.Equal("Sergeant Forge", service.CurrentProfile!.DisplayName);
+        Assert.Equal(4, coordinator.MyMods.Count);
+        Assert.NotEmpty(storage.Values);
+
+        await controller.SignOutAsync();
+
+        Assert.Equal("Signed out.", statuses.Last());
+        Assert.True(signedOut);
+        Assert.False(service.IsSignedIn);
+        Assert.Empty(coordinator.MyMods);
+        Assert.Empty(storage.Values);
+    }
+
+    [Fact]
+    public async Task MyModsIncludeHiddenOnesAndModerationListIsForModeratorsOnly()
+    {
+        var creator = NewCoordinator(await SignedInAsync("creator"));
+        await creator.LoadMyModsAsync();
+        await creator.LoadModerationModsAsync(new ModerationFilter(null, "draft", null));
+
+        Assert.Equal(["Age of Reach", "Covenant Rebalance", "Forerunner Maps", "Hidden Beta"], creator.MyMods.Select(m => m.Name).Order());
+        Assert.Equal("1.2.0-beta", creator.MyMods.Single(m => m.Name == "Age of Reach").Version);
+        Assert.Empty(creator.ModerationMods);
+
+        var moderator = NewCoordinator(await SignedInAsync("moderator"));
+        await moderator.LoadModerationModsAsync(new ModerationFilter(null, "draft", false));
+        Assert.Equal(["Flood Overhaul", "Forerunner Maps"], moderator.ModerationMods.Select(m => m.Name).Order());
+
+        await moderator.LoadModerationModsAsync(new ModerationFilter("FLOOD", null, null));
+        Assert.Equal(["Flood Overhaul"], moderator.ModerationMods.Select(m => m.Name));
+    }
+
+    [Fact]
+    public async Task WritesAreRefusedToUsersWhoDoNotOwnTheMod()
+    {
+        var creator = await SignedInAsync("creator");
+
+        var forbidden = await Assert.ThrowsAsync<HttpRequestException>(() => creator.UpdateModAsync(BlitzRedux, new ModUpdateDto { Name = "Taken" }));
+        var anonymous = await Assert.ThrowsAsync<HttpRequestException>(() => NewService().SetModListedAsync(BlitzRedux, false));
+
+        Assert.Equal(HttpStatusCode.Forbidden, forbidden.StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
+        Assert.Equal("Blitz Redux", (await NewService().GetModAsync(BlitzRedux, allowHidden: false))!.Name);
+    }
+
+    [Fact]
+    public async Task NewModStaysHiddenFromThePublicUntilPublishedAndListed()
+    {
+        var creator = await SignedInAsync("creator");
+        var mod = await creator.CreateModAsync("Scarab Run", Hw2, "Race the scarab.");
+        await creator.AddReleaseAsync(mod.Id, new ReleaseUpdateDto { Version = "1.0", DownloadUrl = "https://mods.standin.invalid/scarab.zip" });
+        var publicView = NewService();
+
+        Assert.Null(await publicView.GetModAsync(mod.Id, allowHidden: false));
+        Assert.Equal("1.0", (await creator.GetModAsync(mod.Id, allowHidden: true))!.LatestVersion);
+
+        await creator.SetModStatusAsync(mod.Id, "published");
+        await creator.SetModListedAsync(mod.Id, true);
+
+        Assert.Equal("scarab-run", (await publicView.GetModAsync(mod.Id, allowHidden: false))!.Slug);
+        Assert.Single(await publicView.GetModReleasesAsync(mod.Id, includeUnlisted: false));
+    }
+
+    [Fact]
+    public async Task InitializeRestoresAndRefreshesTheSavedSessionAndDropsARejectedOne()
+    {
+        var storage = new MemoryStorage();
+        var first = await SignedInAsync("moderator", storage);
+        storage.Values[storage.Values.Keys.Single(k => k.Contains("expires"))] = "0";
+        var stale = new MemoryStorage();
+        foreach (var pair in storage.Values) stale.Values[pair.Key] = pair.Value;
+
+        var restored = NewService(storage);
+        await restored.InitializeAsync();
+
+        Assert.True(restored.IsModerator);
+        Assert.Equal("Oracle", restored.CurrentProfile!.DisplayName);
+        Assert.NotEqual(first.CurrentSession!.AccessToken, restored.CurrentSession!.AccessToken);
+
+        // The refresh token was used by the restore above, so a second restore from it is refused.
+        var rejected = NewService(stale);
+        await rejected.InitializeAsync();
+
+        Assert.False(rejected.IsSignedIn);
+        Assert.Empty(stale.Values);
+    }
+
+    [Fact]
+    public async Task LivePresenceTellsTheObserverWhoPlaysTheMod()
+    {
+        var tracker = await SignedInAsync("creator");
+        var observer = await SignedInAsync("moderator");
+        using var trackerPresence = new SupabaseRealtimeModPresenceService(Options());
+        using var observerPresence = new SupabaseRealtimeModPresenceService(Options());
+        var changes = new ConcurrentQueue<ModPresenceCountChangedEventArgs>();
+        observerPresence.PresenceCountChanged += (_, e) => changes.Enqueue(e);
+        var modId = AgeOfReach.ToString();
+
+        await observerPresence.UpdateAsync(modId, null, observer.CurrentSession, observer.CurrentProfile, CancellationToken.None);
+        await trackerPresence.UpdateAsync(null, modId, tracker.CurrentSession, tracker.CurrentProfile, CancellationToken.None);
+        var joined = await NextAsync(changes, e => e.Count == 1);
+
+        Assert.Equal("Sergeant Forge", joined.Players.Single().DisplayName);
+
+        await trackerPresence.UpdateAsync(null, null, tracker.CurrentSession, tracker.CurrentProfile, CancellationToken.None);
+        Assert.Empty((await NextAsync(changes, e => e.Count == 0)).Players);
+    }
+
+    private static async Task<ModPresenceCountChangedEventArgs> NextAsync(
+        ConcurrentQueue<ModPresenceCountChangedEventArgs> changes,
+        Func<ModPresenceCountChangedEventArgs, bool> match)
+    {
+        for (var waited = 0; waited < 10_000; waited += 20)
+        {
+            while (changes.TryDequeue(out var change))
+            {
+                if (match(change)) return change;
+            }
+
+            await Task.Delay(20);
+        }
+
+        throw new TimeoutException("No matching presence change arrived.");
+    }
+
+    private SupabaseOptions Options() => new()
+    {
+        Url = _server.BaseUrl,
+        AnonKey = _server.AnonKey,
+        GameIds = { ["hw1"] = "6f1c2a52-1d0b-4c1e-9a57-3d3f1f1a0001", ["hw2"] = Hw2.ToString() },
+        PlatformIds = { ["steam"] = "9b0e7c1d-2f4a-4b8e-8c61-5a2d7e3b0001", ["msstore"] = "9b0e7c1d-2f4a-4b8e-8c61-5a2d7e3b0002" }
+    };
+
+    private SupabaseService NewService(MemoryStorage? storage = null) =>
+        new(Options(), storage ?? new MemoryStorage(), async uri => (await _browser.GetAsync(uri)).EnsureSuccessStatusCode());
+
+    private async Task<SupabaseService> SignedInAsync(string userKey, MemoryStorage? storage = null)
+    {
+        _server.SignInAs(userKey);
+        var service = NewService(storage);
+        await service.SignInWithDiscordAsync();
+        return service;
+    }
+
+    private WorkshopCoordinator NewCoordinator(ISupabaseService service, WorkshopViewModel? viewModel = null) =>
+        new(service, Options(), new SupabaseMappingService(Options()), viewModel ?? new WorkshopViewModel(), m => m.Flags.Contains("Base"));
+
+    /// <summary>Keeps the tokens in memory, since PasswordVault is Windows-only.</summary>
+    private sealed class MemoryStorage() : SecureStorageService("Haruspis.Tests")
+    {
+        public Dictionary<string, string> Values { get; } = new();
+        public override void Save(string key, string value) => Values[key] = value;
+        public override string? Get(string key) => Values.GetValueOrDefault(key);
+        public override void Delete(string key) => Values.Remove(key);
+    }
+}
