@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// Tests share the app data files (preferences, play time), so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Haruspis.Tests;
 
 /// <summary>

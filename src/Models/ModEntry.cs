@@ -59,6 +59,11 @@ public class ModEntry : INotifyPropertyChanged
         ? $"{_downloadProgress:0}%"
         : HasUpdate ? "Update" : _isInstalled ? "Installed" : "Download";
 
+    /// <summary>
+    /// The library sidebar's update badge.
+    /// </summary>
+    public string UpdateBadge => HasUpdate ? "Update" : string.Empty;
+
     public string DisplayName => string.IsNullOrWhiteSpace(Name) ? Slug : Name;
 
     public string CreatorDisplay => string.IsNullOrWhiteSpace(Creator) ? string.Empty : "by " + Creator;
