@@ -9,22 +9,10 @@ namespace Haruspis.Tests;
 /// The creator page and moderation through the mod editor's and preview's view models and the
 /// coordinator, against the Supabase stand-in.
 /// </summary>
-public sealed class CreatorTests : IAsyncLifetime
+public sealed class CreatorTests : StandInTestBase
 {
     private static readonly Guid AgeOfReach = Guid.Parse("d0000000-0000-4000-8000-000000000001");
-    private static readonly Guid Hw2 = Guid.Parse("6f1c2a52-1d0b-4c1e-9a57-3d3f1f1a0002");
     private const string Url = "https://mods.standin.invalid/scarab-";
-
-    private readonly HttpClient _browser = new();
-    private StandInServer _server = null!;
-
-    public async Task InitializeAsync() => _server = await StandInServer.StartAsync();
-
-    public async Task DisposeAsync()
-    {
-        _browser.Dispose();
-        await _server.DisposeAsync();
-    }
 
     [Fact]
     public async Task CreatedModWithAnUnlistedReleaseShowsItToTheOwnerOnly()
@@ -98,27 +86,5 @@ public sealed class CreatorTests : IAsyncLifetime
 
         await manage.RefreshAsync(allowHidden: true, CancellationToken.None);
         Assert.Equal("Age of Reach", manage.Mod!.Name);
-    }
-
-    private SupabaseOptions Options() => new() { Url = _server.BaseUrl, AnonKey = _server.AnonKey };
-
-    private async Task<SupabaseService> SignedInAsync(string userKey)
-    {
-        _server.SignInAs(userKey);
-        var service = new SupabaseService(Options(), new MemoryStorage(), async uri => (await _browser.GetAsync(uri)).EnsureSuccessStatusCode());
-        await service.SignInWithDiscordAsync();
-        return service;
-    }
-
-    private WorkshopCoordinator NewCoordinator(ISupabaseService service) =>
-        new(service, Options(), new SupabaseMappingService(Options()), new WorkshopViewModel(), _ => false);
-
-    /// <summary>Keeps the tokens in memory, since PasswordVault is Windows-only.</summary>
-    private sealed class MemoryStorage() : SecureStorageService("Haruspis.Tests.Creator")
-    {
-        private readonly Dictionary<string, string> _values = new();
-        public override void Save(string key, string value) => _values[key] = value;
-        public override string? Get(string key) => _values.GetValueOrDefault(key);
-        public override void Delete(string key) => _values.Remove(key);
     }
 }

@@ -9,27 +9,16 @@ namespace Haruspis.Tests;
 /// Looking To Play's sender against the Supabase stand-in, whose Discord webhook sink records what
 /// is posted.
 /// </summary>
-public sealed class LookingToPlayTests : IAsyncLifetime
+public sealed class LookingToPlayTests : StandInTestBase
 {
     private static readonly LookingToPlayRequest Request = new("Age of Reach", "Keep Away", "2v2", "Steam");
 
-    private readonly HttpClient _httpClient = new();
     private readonly Preferences _preferences = new();
     private int _saves;
-    private StandInServer _server = null!;
-
-    public async Task InitializeAsync() => _server = await StandInServer.StartAsync();
-
-    public async Task DisposeAsync()
-    {
-        _httpClient.Dispose();
-        await _server.DisposeAsync();
-    }
-
     [Fact]
     public async Task SendPostsTheRolePingWithModModeTeamSizeAndPlatform()
     {
-        var supabase = await SignedInAsync();
+        var supabase = await SignedInAsync("player");
 
         var result = await NewSender(supabase).SendAsync(Request);
 
@@ -47,7 +36,7 @@ public sealed class LookingToPlayTests : IAsyncLifetime
     [Fact]
     public async Task SendInsideTheCooldownIsRefusedAndPostsNothing()
     {
-        var sender = NewSender(await SignedInAsync());
+        var sender = NewSender(await SignedInAsync("player"));
         Assert.True((await sender.SendAsync(Request)).Sent);
         var firstSentAt = _preferences.LastLookingToPlaySentAtUtc;
 
@@ -62,7 +51,7 @@ public sealed class LookingToPlayTests : IAsyncLifetime
     [Fact]
     public async Task CooldownFromTheBackendWinsWhenLaterThanTheLocalOne()
     {
-        var supabase = await SignedInAsync();
+        var supabase = await SignedInAsync("player");
         await supabase.SetLastLookingToPlaySentAtAsync(DateTimeOffset.UtcNow.AddMinutes(-5));
         _preferences.LastLookingToPlaySentAtUtc = DateTimeOffset.UtcNow.AddHours(-2);
         var sender = NewSender(supabase);
@@ -79,7 +68,7 @@ public sealed class LookingToPlayTests : IAsyncLifetime
     public async Task WithoutAWebhookConfiguredNothingIsSentOrStored()
     {
         // Signed out, the stand-in's row security hides the webhook configuration.
-        var result = await NewSender(NewSupabase()).SendAsync(Request);
+        var result = await NewSender(NewService()).SendAsync(Request);
 
         Assert.Equal((false, "No Looking To Play webhook is configured."), (result.Sent, result.Message));
         Assert.Empty(_server.WebhookMessages);
@@ -87,26 +76,5 @@ public sealed class LookingToPlayTests : IAsyncLifetime
     }
 
     private LookingToPlayService NewSender(ISupabaseService supabase) =>
-        new(supabase, () => _preferences, () => _saves++, _httpClient);
-
-    private SupabaseService NewSupabase() =>
-        new(new SupabaseOptions { Url = _server.BaseUrl, AnonKey = _server.AnonKey }, new MemoryStorage(),
-            async uri => (await _httpClient.GetAsync(uri)).EnsureSuccessStatusCode());
-
-    private async Task<SupabaseService> SignedInAsync()
-    {
-        _server.SignInAs("player");
-        var supabase = NewSupabase();
-        await supabase.SignInWithDiscordAsync();
-        return supabase;
-    }
-
-    /// <summary>Keeps the tokens in memory, since PasswordVault is Windows-only.</summary>
-    private sealed class MemoryStorage() : SecureStorageService("Haruspis.Tests")
-    {
-        private readonly Dictionary<string, string> _values = new();
-        public override void Save(string key, string value) => _values[key] = value;
-        public override string? Get(string key) => _values.GetValueOrDefault(key);
-        public override void Delete(string key) => _values.Remove(key);
-    }
+        new(supabase, () => _preferences, () => _saves++, _browser);
 }

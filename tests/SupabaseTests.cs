@@ -13,22 +13,10 @@ namespace Haruspis.Tests;
 /// The app's Supabase client and the classes on top of it, against the Supabase stand-in started
 /// on a free loopback port for each test.
 /// </summary>
-public sealed class SupabaseTests : IAsyncLifetime
+public sealed class SupabaseTests : StandInTestBase
 {
     private static readonly Guid AgeOfReach = Guid.Parse("d0000000-0000-4000-8000-000000000001");
     private static readonly Guid BlitzRedux = Guid.Parse("d0000000-0000-4000-8000-000000000003");
-    private static readonly Guid Hw2 = Guid.Parse("6f1c2a52-1d0b-4c1e-9a57-3d3f1f1a0002");
-
-    private readonly HttpClient _browser = new();
-    private StandInServer _server = null!;
-
-    public async Task InitializeAsync() => _server = await StandInServer.StartAsync();
-
-    public async Task DisposeAsync()
-    {
-        _browser.Dispose();
-        await _server.DisposeAsync();
-    }
 
     [Fact]
     public async Task WorkshopRefreshFiltersSortsHidesInstalledAndHighlightsPopular()
@@ -193,36 +181,5 @@ public sealed class SupabaseTests : IAsyncLifetime
         }
 
         throw new TimeoutException("No matching presence change arrived.");
-    }
-
-    private SupabaseOptions Options() => new()
-    {
-        Url = _server.BaseUrl,
-        AnonKey = _server.AnonKey,
-        GameIds = { ["hw1"] = "6f1c2a52-1d0b-4c1e-9a57-3d3f1f1a0001", ["hw2"] = Hw2.ToString() },
-        PlatformIds = { ["steam"] = "9b0e7c1d-2f4a-4b8e-8c61-5a2d7e3b0001", ["msstore"] = "9b0e7c1d-2f4a-4b8e-8c61-5a2d7e3b0002" }
-    };
-
-    private SupabaseService NewService(MemoryStorage? storage = null) =>
-        new(Options(), storage ?? new MemoryStorage(), async uri => (await _browser.GetAsync(uri)).EnsureSuccessStatusCode());
-
-    private async Task<SupabaseService> SignedInAsync(string userKey, MemoryStorage? storage = null)
-    {
-        _server.SignInAs(userKey);
-        var service = NewService(storage);
-        await service.SignInWithDiscordAsync();
-        return service;
-    }
-
-    private WorkshopCoordinator NewCoordinator(ISupabaseService service, WorkshopViewModel? viewModel = null) =>
-        new(service, Options(), new SupabaseMappingService(Options()), viewModel ?? new WorkshopViewModel(), m => m.Flags.Contains("Base"));
-
-    /// <summary>Keeps the tokens in memory, since PasswordVault is Windows-only.</summary>
-    private sealed class MemoryStorage() : SecureStorageService("Haruspis.Tests")
-    {
-        public Dictionary<string, string> Values { get; } = new();
-        public override void Save(string key, string value) => Values[key] = value;
-        public override string? Get(string key) => Values.GetValueOrDefault(key);
-        public override void Delete(string key) => Values.Remove(key);
     }
 }

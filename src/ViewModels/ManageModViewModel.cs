@@ -1,6 +1,4 @@
 using System.Collections.ObjectModel;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using Haruspis.Models;
 using Haruspis.Services;
 using Haruspis.Views;
@@ -13,7 +11,7 @@ namespace Haruspis.ViewModels;
 /// calls that change them. A failed call is reported in StatusMessage, never thrown, except
 /// cancellation of a load.
 /// </summary>
-public sealed class ManageModViewModel : INotifyPropertyChanged
+public sealed class ManageModViewModel : ObservableViewModel
 {
     private static readonly ILogger Logger = Log.ForContext<ManageModViewModel>();
     private readonly ISupabaseService _supabaseService;
@@ -25,8 +23,6 @@ public sealed class ManageModViewModel : INotifyPropertyChanged
     {
         _supabaseService = supabaseService;
     }
-
-    public event PropertyChangedEventHandler? PropertyChanged;
 
     public SupabaseModWithLatestRelease? Mod
     {
@@ -234,16 +230,5 @@ public sealed class ManageModViewModel : INotifyPropertyChanged
         {
             target.Add(item);
         }
-    }
-
-    private void Set<T>(ref T field, T value, [CallerMemberName] string? name = null)
-    {
-        if (EqualityComparer<T>.Default.Equals(field, value))
-        {
-            return;
-        }
-
-        field = value;
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }
 }

@@ -1,6 +1,4 @@
 using System.Collections.ObjectModel;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using Haruspis.Models;
 using Haruspis.Services;
 using Serilog;
@@ -11,7 +9,7 @@ namespace Haruspis.ViewModels;
 /// The mod preview (PreviewWindow): one mod as the public sees it in the workshop, or as its
 /// owner sees it with unlisted releases.
 /// </summary>
-public sealed class ModPreviewViewModel : INotifyPropertyChanged
+public sealed class ModPreviewViewModel : ObservableViewModel
 {
     private static readonly ILogger Logger = Log.ForContext<ModPreviewViewModel>();
     private readonly ISupabaseService _supabaseService;
@@ -23,8 +21,6 @@ public sealed class ModPreviewViewModel : INotifyPropertyChanged
     {
         _supabaseService = supabaseService;
     }
-
-    public event PropertyChangedEventHandler? PropertyChanged;
 
     public SupabaseModWithLatestRelease? Mod
     {
@@ -83,16 +79,5 @@ public sealed class ModPreviewViewModel : INotifyPropertyChanged
             Logger.Error(ex, "Failed to load the preview of mod {ModId}", modId);
             StatusMessage = $"Failed to load the mod: {ex.Message}";
         }
-    }
-
-    private void Set<T>(ref T field, T value, [CallerMemberName] string? name = null)
-    {
-        if (EqualityComparer<T>.Default.Equals(field, value))
-        {
-            return;
-        }
-
-        field = value;
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }
 }

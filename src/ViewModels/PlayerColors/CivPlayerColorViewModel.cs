@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using Haruspis.Models;
 using Microsoft.UI.Xaml.Media;
 
@@ -8,7 +7,7 @@ namespace Haruspis.ViewModels.PlayerColors;
 /// <summary>
 /// One player slot of a civ mapping: which skirmish colour (by number) the slot uses.
 /// </summary>
-public class CivPlayerColorViewModel : INotifyPropertyChanged
+public class CivPlayerColorViewModel : ObservableViewModel
 {
     private readonly Func<int, Brush> _colorBrushResolver;
     private int _colorIndex;
@@ -20,8 +19,6 @@ public class CivPlayerColorViewModel : INotifyPropertyChanged
         _colorIndex = player.ColorIndex;
         _colorBrushResolver = colorBrushResolver;
     }
-
-    public event PropertyChangedEventHandler? PropertyChanged;
 
     public int PlayerNumber { get; }
 
@@ -57,6 +54,4 @@ public class CivPlayerColorViewModel : INotifyPropertyChanged
             OnPropertyChanged(nameof(ColorBrush));
         }
     }
-
-    private void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 }

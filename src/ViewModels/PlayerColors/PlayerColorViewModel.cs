@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using Haruspis.Models;
 using Microsoft.UI.Xaml.Media;
 using Windows.UI;
@@ -10,7 +9,7 @@ namespace Haruspis.ViewModels.PlayerColors;
 /// One skirmish player's five colours. The base colour is Objects (also used for Minimap and Ui);
 /// Selection is the base scaled by HighlightFactor and Corpse the base darkened by ShadowFactor.
 /// </summary>
-public class PlayerColorViewModel : INotifyPropertyChanged
+public class PlayerColorViewModel : ObservableViewModel
 {
     public const double MinFactor = 0;
     public const double MaxFactor = 2;
@@ -30,8 +29,6 @@ public class PlayerColorViewModel : INotifyPropertyChanged
         Number = entry.Number;
         ResetTo(entry);
     }
-
-    public event PropertyChangedEventHandler? PropertyChanged;
 
     public int Number { get; }
     public double HighlightFactor { get; private set; } = 1;
@@ -128,18 +125,4 @@ public class PlayerColorViewModel : INotifyPropertyChanged
         static byte Channel(byte value, double factor) => (byte)Math.Clamp(Math.Round(value * factor), 0, 255);
         return Color.FromArgb(255, Channel(color.R, factor), Channel(color.G, factor), Channel(color.B, factor));
     }
-
-    private bool Set(ref Color field, Color value, string name)
-    {
-        if (field == value)
-        {
-            return false;
-        }
-
-        field = value;
-        OnPropertyChanged(name);
-        return true;
-    }
-
-    private void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 }
