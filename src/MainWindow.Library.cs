@@ -52,7 +52,6 @@ public sealed partial class MainWindow
                 await ShowPatchNotesDialogAsync(entry);
             }
         };
-        LibraryView.KeyDown += LibraryView_KeyDown;
 
         // The sidebar's shared context menu has no binding of its own, so the mod it opens on is
         // handed to its items, which ModContextUninstall_Click reads from Tag.
