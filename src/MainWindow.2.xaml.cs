@@ -450,7 +450,7 @@ public sealed partial class MainWindow
     {
         var baseMod = _menuItems
             .SelectMany(game => game.Mods)
-            .FirstOrDefault(mod => mod.Id.Equals("hw1-base", StringComparison.OrdinalIgnoreCase));
+            .FirstOrDefault(mod => IsBaseModId(mod.Id));
         if (baseMod == null)
         {
             ClearLibrarySelection();

@@ -69,6 +69,7 @@ public sealed partial class MainWindow
         UpdateModeratorFeatures();
         if (!_creatorEnabled)
         {
+            CreatorNavItem.IsEnabled = false;
             CreatorView.SetStatus(IsOfflineMode
                 ? "Offline mode enabled. Creator tools are unavailable."
                 : "Supabase settings are missing. Creator tools are unavailable.");

@@ -264,6 +264,7 @@ public sealed partial class MainWindow
     private void ApplyHaloWars1PlatformPreference(string previous)
     {
         var platform = _preferences.HaloWars1Platform;
+        _appliedHaloWars1Platform = platform;
         if (string.IsNullOrWhiteSpace(platform) || string.Equals(previous, platform, StringComparison.OrdinalIgnoreCase))
         {
             return;
@@ -469,7 +470,7 @@ public sealed partial class MainWindow
         }
 
         RenderMenu();
-        ToggleUpdateInfoBar(_preferences.InstalledMods.Count(m => m.HasUpdate));
+        ToggleUpdateInfoBar(_menuItems.Sum(game => game.Mods.Count(m => m.HasUpdate)));
     }
 
     /// <summary>
@@ -515,7 +516,11 @@ public sealed partial class MainWindow
             update.HasUpdate = false;
             stored.HasUpdate = false;
             PersistInstalledMod(update);
-            _workshopCoordinator.WorkshopMods.FirstOrDefault(m => m.Id == mod.Id)?.SetInstalled(true);
+            if (_workshopCoordinator.WorkshopMods.FirstOrDefault(m => m.Id == mod.Id) is { } card)
+            {
+                card.HasUpdate = false;
+                card.SetInstalled(true);
+            }
 
             RemoveModFromMenu(update.Id);
             AddInstalledModToMenu(update);
@@ -527,7 +532,7 @@ public sealed partial class MainWindow
                 modsList.SelectedItem = refreshed;
             }
 
-            ToggleUpdateInfoBar(_preferences.InstalledMods.Count(m => m.HasUpdate));
+            ToggleUpdateInfoBar(_menuItems.Sum(game => game.Mods.Count(m => m.HasUpdate)));
             SetStatus($"Updated {update.DisplayName} to {update.Version}");
         }
         catch (Exception ex)

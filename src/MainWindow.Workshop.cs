@@ -71,8 +71,8 @@ public sealed partial class MainWindow
             hideInstalled.Unchecked += onToggled;
         }
 
-        _workshopCoordinator.WorkshopRefreshed += (_, result) => RunOnWorkshopUiThread(() => OnWorkshopRefreshed(result));
-        _workshopCoordinator.WorkshopFilterApplied += (_, result) => RunOnWorkshopUiThread(() => OnWorkshopFilterApplied(result));
+        _workshopCoordinator.WorkshopRefreshed += (_, result) => RunOnUiThread(() => OnWorkshopRefreshed(result));
+        _workshopCoordinator.WorkshopFilterApplied += (_, result) => RunOnUiThread(() => OnWorkshopFilterApplied(result));
         WorkshopView.RefreshRequested += async (_, _) => await RefreshWorkshopAsync(false);
         WorkshopView.DiscoverDownloadRequested += WorkshopView_DiscoverDownloadRequested;
         WorkshopView.WorkshopImageLoaded += WorkshopImage_ImageOpened;
@@ -81,18 +81,6 @@ public sealed partial class MainWindow
         if (!IsOfflineMode)
         {
             _workshopCoordinator.InitializeWorkshopTimer(new DispatcherTimer(), () => RefreshWorkshopAsync(false));
-        }
-    }
-
-    private void RunOnWorkshopUiThread(Action action)
-    {
-        if (DispatcherQueue.HasThreadAccess)
-        {
-            action();
-        }
-        else
-        {
-            DispatcherQueue.TryEnqueue(() => action());
         }
     }
 

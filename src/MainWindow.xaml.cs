@@ -106,8 +106,7 @@ public sealed partial class MainWindow
         InitializeCreator();
 
         HomeView.OpenPreferencesRequested += (_, _) => OpenPreferencesWindow();
-        LibraryView.EmptyMenuPreferencesRequested += (_, _) => ShowSetupTab();
-        LibraryView.SettingsRequested += async (_, _) => await NavigateToSectionAsync("settings", initiatedByUser: true);
+        LibraryView.EmptyMenuPreferencesRequested += (_, _) => OpenPreferencesWindow();
         if (IsOfflineMode)
         {
             WorkshopNavItem.IsEnabled = false;
@@ -900,7 +899,6 @@ public sealed partial class MainWindow
             if (!_preferences.WelcomeSeen)
             {
                 await EnsureFirstRunSetupAsync();
-                _appliedHaloWars1Platform = _preferences.HaloWars1Platform;
             }
             else
             {
@@ -1036,20 +1034,18 @@ public sealed partial class MainWindow
     {
         var previousPlatform = _appliedHaloWars1Platform;
         _preferences = saved;
-        _appliedHaloWars1Platform = saved.HaloWars1Platform;
         _installedModsDeduped = false;
         DeduplicateInstalledMods();
         ApplyHaloWars1PlatformPreference(previousPlatform);
         _discordService.ApplyPreferences(_preferences.DiscordStatusEnabled);
         BuildMenu(forceRefresh: true);
+        SyncInstalledVersionsAndUpdates();
         // The selection is looked up again in the rebuilt menu, where a disabled game's mods are gone.
         _selectedMod = null;
         if (!TryRestoreSelectedMod())
         {
             SelectLibraryBaseMod();
         }
-
-        ToggleUpdateInfoBar(_menuItems.Sum(game => game.Mods.Count(mod => mod.HasUpdate)));
     }
 
     private Task ShowSettingsAsync()

@@ -66,7 +66,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public void ANewerWorkshopReleaseFlagsTheInstalledModAndAnEqualOneDoesNot()
+    public void ANewerWorkshopReleaseFlagsTheInstalledModAndItsCardAndAnEqualOneDoesNot()
     {
         var newer = new ModEntry { Id = "a", Version = "1.0" };
         var equal = new ModEntry { Id = "b", Version = "2.0", InstalledVersion = "2.0", HasUpdate = true };
@@ -79,6 +79,7 @@ public class LibraryTests
         Assert.Equal("1.0", newer.InstalledVersion);
         Assert.False(equal.HasUpdate);
         Assert.True(unknown.HasUpdate);
+        Assert.Equal([true, false], workshop.Select(card => card.HasUpdate));
     }
 
     [Fact]

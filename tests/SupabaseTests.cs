@@ -97,8 +97,11 @@ public sealed class SupabaseTests : StandInTestBase
 
         var forbidden = await Assert.ThrowsAsync<HttpRequestException>(() => creator.UpdateModAsync(BlitzRedux, new ModUpdateDto { Name = "Taken" }));
         var anonymous = await Assert.ThrowsAsync<HttpRequestException>(() => NewService().SetModListedAsync(BlitzRedux, false));
+        // A change that reaches no row (row security hides it, or it is gone) is refused too.
+        var missing = await Assert.ThrowsAsync<HttpRequestException>(() => creator.SetModListedAsync(Guid.NewGuid(), true));
 
         Assert.Equal(HttpStatusCode.Forbidden, forbidden.StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, missing.StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
         Assert.Equal("Blitz Redux", (await NewService().GetModAsync(BlitzRedux, allowHidden: false))!.Name);
     }
@@ -143,6 +146,17 @@ public sealed class SupabaseTests : StandInTestBase
 
         Assert.False(rejected.IsSignedIn);
         Assert.Empty(stale.Values);
+    }
+
+    [Fact]
+    public async Task CallsThatFindTheSessionExpiredTogetherRefreshItOnce()
+    {
+        var creator = await SignedInAsync("creator");
+        creator.CurrentSession!.ExpiresAt = DateTimeOffset.MinValue;
+
+        await Task.WhenAll(Enumerable.Range(0, 3).Select(_ => creator.GetMyModsAsync()));
+
+        Assert.True(creator.CurrentSession.ExpiresAt > DateTimeOffset.UtcNow);
     }
 
     [Fact]

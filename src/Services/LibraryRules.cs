@@ -10,14 +10,15 @@ public static class LibraryRules
 {
     /// <summary>
     /// Fills a blank installed version from the version recorded at install, then flags each
-    /// installed mod whose workshop entry (same id) carries a different, non-blank version. Mods
-    /// with no workshop entry keep their flag. Returns whether anything changed.
+    /// installed mod, and its workshop card, whose workshop entry (same id) carries a different,
+    /// non-blank version. Mods with no workshop entry keep their flag. Returns whether any installed
+    /// record changed.
     /// </summary>
     public static bool SyncUpdateFlags(IEnumerable<ModEntry> installedMods, IEnumerable<ModEntry> workshopMods)
     {
         var latest = workshopMods
             .GroupBy(m => m.Id, StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(g => g.Key, g => g.First().Version, StringComparer.OrdinalIgnoreCase);
+            .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
         var changed = false;
         foreach (var mod in installedMods)
         {
@@ -27,15 +28,16 @@ public static class LibraryRules
                 changed = true;
             }
 
-            if (!latest.TryGetValue(mod.Id, out var version))
+            if (!latest.TryGetValue(mod.Id, out var card))
             {
                 continue;
             }
 
-            var hasUpdate = !string.IsNullOrWhiteSpace(version) &&
-                            !string.Equals(version.Trim(), mod.InstalledVersion.Trim(), StringComparison.OrdinalIgnoreCase);
+            var hasUpdate = !string.IsNullOrWhiteSpace(card.Version) &&
+                            !string.Equals(card.Version.Trim(), mod.InstalledVersion.Trim(), StringComparison.OrdinalIgnoreCase);
             changed |= hasUpdate != mod.HasUpdate;
             mod.HasUpdate = hasUpdate;
+            card.HasUpdate = hasUpdate;
         }
 
         return changed;

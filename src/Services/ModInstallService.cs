@@ -15,7 +15,7 @@ namespace Haruspis.Services
     {
         private static readonly ILogger Logger = Log.ForContext<ModInstallService>();
         private const string ManifestFileName = "ModManifest.txt";
-        private static readonly string StoreLocalState = Path.Combine(
+        internal static readonly string StoreLocalState = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Packages",
             "Microsoft.BulldogThreshold_8wekyb3d8bbwe",

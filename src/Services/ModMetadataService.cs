@@ -98,7 +98,7 @@ public class ModMetadataService
 
             return mod;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Xml.XmlException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Xml.XmlException or FormatException)
         {
             Logger.Warning(ex, "Could not read mod metadata {Path}", path);
             return null;

@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using Haruspis.Models;
 using Haruspis.Views;
@@ -32,6 +33,7 @@ public sealed class SupabaseService : ISupabaseService
     private readonly SecureStorageService _secureStorage;
     private readonly Func<Uri, Task> _openBrowser;
     private readonly HttpClient _httpClient;
+    private readonly SemaphoreSlim _refreshGate = new(1, 1);
 
     public SupabaseService(SupabaseOptions options, SecureStorageService secureStorage, Func<Uri, Task> openBrowser, HttpClient? httpClient = null)
     {
@@ -58,7 +60,7 @@ public sealed class SupabaseService : ISupabaseService
         {
             if (session.ExpiresAt <= DateTimeOffset.UtcNow.AddMinutes(1))
             {
-                session = await RefreshSessionAsync(session.RefreshToken, cancellationToken);
+                session = await RefreshSessionAsync(session, cancellationToken);
             }
 
             await LoadUserAsync(session, cancellationToken);
@@ -371,24 +373,42 @@ public sealed class SupabaseService : ISupabaseService
             || (appMetadata.TryGetProperty("is_moderator", out var flag) && flag.ValueKind == JsonValueKind.True);
     }
 
-    private async Task<SupabaseSession> RefreshSessionAsync(string refreshToken, CancellationToken cancellationToken)
+    /// <summary>
+    /// One refresh at a time: a refresh token is good once, so calls that find the session expired
+    /// together take the session the first of them refreshed.
+    /// </summary>
+    private async Task<SupabaseSession> RefreshSessionAsync(SupabaseSession expired, CancellationToken cancellationToken)
     {
-        var token = await SendAsync<TokenResponse>(
-            HttpMethod.Post,
-            "/auth/v1/token?grant_type=refresh_token",
-            new Dictionary<string, string> { ["refresh_token"] = refreshToken },
-            anonymous: true,
-            cancellationToken: cancellationToken);
-        var session = SaveSession(token!);
-        if (CurrentSession != null)
+        await _refreshGate.WaitAsync(cancellationToken);
+        try
         {
-            CurrentSession.AccessToken = session.AccessToken;
-            CurrentSession.RefreshToken = session.RefreshToken;
-            CurrentSession.ExpiresAt = session.ExpiresAt;
-            return CurrentSession;
-        }
+            var current = CurrentSession ?? expired;
+            if (current.ExpiresAt > DateTimeOffset.UtcNow.AddMinutes(1))
+            {
+                return current;
+            }
 
-        return session;
+            var token = await SendAsync<TokenResponse>(
+                HttpMethod.Post,
+                "/auth/v1/token?grant_type=refresh_token",
+                new Dictionary<string, string> { ["refresh_token"] = current.RefreshToken },
+                anonymous: true,
+                cancellationToken: cancellationToken);
+            var session = SaveSession(token!);
+            if (CurrentSession != null)
+            {
+                CurrentSession.AccessToken = session.AccessToken;
+                CurrentSession.RefreshToken = session.RefreshToken;
+                CurrentSession.ExpiresAt = session.ExpiresAt;
+                return CurrentSession;
+            }
+
+            return session;
+        }
+        finally
+        {
+            _refreshGate.Release();
+        }
     }
 
     private SupabaseSession SaveSession(TokenResponse token)
@@ -441,7 +461,17 @@ public sealed class SupabaseService : ISupabaseService
 
     private async Task SendAsync(HttpMethod method, string path, object? body, CancellationToken cancellationToken)
     {
-        using var response = await SendRawAsync(method, path, body, false, false, cancellationToken);
+        // Row security hides the rows a user may not change, so PostgREST answers a change of none
+        // with an empty list rather than an error; the rows changed are asked for to tell.
+        var changesRows = method == HttpMethod.Patch || method == HttpMethod.Delete;
+        using var response = await SendRawAsync(method, path, body, false, changesRows, cancellationToken);
+        if (changesRows && JsonNode.Parse(await response.Content.ReadAsStringAsync(cancellationToken)) is JsonArray { Count: 0 })
+        {
+            throw new HttpRequestException(
+                $"Supabase {method} {path.Split('?')[0]} changed no row: it does not exist or you may not change it.",
+                null,
+                HttpStatusCode.Forbidden);
+        }
     }
 
     private async Task<T?> SendAsync<T>(HttpMethod method, string path, object? body, bool anonymous = false, bool representation = false, CancellationToken cancellationToken = default)
@@ -455,7 +485,7 @@ public sealed class SupabaseService : ISupabaseService
     {
         if (!anonymous && CurrentSession is { } session && session.ExpiresAt <= DateTimeOffset.UtcNow.AddMinutes(1))
         {
-            await RefreshSessionAsync(session.RefreshToken, cancellationToken);
+            await RefreshSessionAsync(session, cancellationToken);
         }
 
         using var request = new HttpRequestMessage(method, BuildUri(path));

@@ -74,7 +74,7 @@ public sealed class ModPreviewViewModel : ObservableViewModel
                 ? showPublic ? "This mod is not public (unlisted or not published)." : "Mod not found."
                 : showPublic ? "Public view" : "Owner's view, unlisted releases included";
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException && version == _loadVersion)
         {
             Logger.Error(ex, "Failed to load the preview of mod {ModId}", modId);
             StatusMessage = $"Failed to load the mod: {ex.Message}";

@@ -296,7 +296,9 @@ public sealed class StandInServer : IAsyncDisposable
                 ? (body is JsonArray array ? array.Select(n => n!.AsObject()) : [body!.AsObject()])
                     .Select(r => WithDefaults(table, r.DeepClone().AsObject(), user)).ToList()
                 : _tables[table].Where(r => Matches(r, query)).ToList();
-            if (targets.Any(r => !CanWrite(table, r, user)))
+            // As row security's USING and WITH CHECK: the row as it is and as a change leaves it.
+            if (targets.Any(r => !CanWrite(table, r, user)
+                || (method == "PATCH" && !CanWrite(table, Patched(r, body!.AsObject()), user))))
             {
                 return Error(403, $"new row violates row-level security policy for table \"{table}\"");
             }
@@ -309,7 +311,7 @@ public sealed class StandInServer : IAsyncDisposable
                         _tables[table].Add(row);
                         break;
                     case "PATCH":
-                        foreach (var change in body!.AsObject()) row[change.Key] = change.Value?.DeepClone();
+                        Apply(row, body!.AsObject());
                         if (table == "mods") row["updated_at"] = DateTimeOffset.UtcNow.ToString("O");
                         break;
                     case "DELETE":
@@ -689,6 +691,14 @@ public sealed class StandInServer : IAsyncDisposable
     }
 
     // ---- Helpers ----
+
+    private static JsonObject Patched(JsonObject row, JsonObject changes) => Apply(row.DeepClone().AsObject(), changes);
+
+    private static JsonObject Apply(JsonObject row, JsonObject changes)
+    {
+        foreach (var change in changes) row[change.Key] = change.Value?.DeepClone();
+        return row;
+    }
 
     private static IResult Error(int status, string message) =>
         Results.Json(new JsonObject { ["code"] = status.ToString(), ["message"] = message }, statusCode: status);

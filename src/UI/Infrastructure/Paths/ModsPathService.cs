@@ -1,3 +1,5 @@
+using Haruspis.Services;
+
 namespace Haruspis.UI.Infrastructure.Paths;
 
 /// <summary>
@@ -32,12 +34,5 @@ public static class ModsPathService
     /// <summary>
     /// The Microsoft Store edition's LocalState folder, where ModInstallService places Store installs.
     /// </summary>
-    public static string GetHaloWars1StoreLocalStatePath()
-    {
-        return Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "Packages",
-            "Microsoft.BulldogThreshold_8wekyb3d8bbwe",
-            "LocalState");
-    }
+    public static string GetHaloWars1StoreLocalStatePath() => ModInstallService.StoreLocalState;
 }
