@@ -9,6 +9,7 @@ namespace Haruspis.Services;
 /// </summary>
 public sealed class ModDownloadService
 {
+    private static readonly SemaphoreSlim InstallGate = new(1, 1);
     private static readonly ILogger Logger = Log.ForContext<ModDownloadService>();
 
     private readonly HttpClient _httpClient;
@@ -79,36 +80,42 @@ public sealed class ModDownloadService
     public async Task<string> DownloadAndInstallAsync(ModInstallService installService, ModEntry mod, string modsRoot, string platformPreference, IProgress<double>? progress, CancellationToken token)
     {
         var tempFile = await DownloadAsync(mod.DownloadUrl, progress == null ? null : new ScaledProgress(progress, 0, 0.8), token).ConfigureAwait(false);
-        var existingFolders = Directory.Exists(modsRoot)
-            ? new HashSet<string>(Directory.GetDirectories(modsRoot), StringComparer.OrdinalIgnoreCase)
-            : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        // One install at a time, so a failed one removes only the folders it created itself.
+        await InstallGate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
         try
         {
-            return await installService.InstallAsync(mod, tempFile, modsRoot, platformPreference,
-                progress == null ? null : new ScaledProgress(progress, 80, 0.2), token).ConfigureAwait(false);
-        }
-        catch
-        {
-            foreach (var folder in Directory.Exists(modsRoot) ? Directory.GetDirectories(modsRoot) : [])
+            var existingFolders = Directory.Exists(modsRoot)
+                ? new HashSet<string>(Directory.GetDirectories(modsRoot), StringComparer.OrdinalIgnoreCase)
+                : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            try
             {
-                if (!existingFolders.Contains(folder))
+                return await installService.InstallAsync(mod, tempFile, modsRoot, platformPreference,
+                    progress == null ? null : new ScaledProgress(progress, 80, 0.2), token).ConfigureAwait(false);
+            }
+            catch
+            {
+                foreach (var folder in Directory.Exists(modsRoot) ? Directory.GetDirectories(modsRoot) : [])
                 {
-                    Logger.Information("Removing partial install folder {Folder}", folder);
-                    try
+                    if (!existingFolders.Contains(folder))
                     {
-                        Directory.Delete(folder, recursive: true);
-                    }
-                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                    {
-                        Logger.Warning(ex, "Could not remove partial install folder {Folder}", folder);
+                        Logger.Information("Removing partial install folder {Folder}", folder);
+                        try
+                        {
+                            Directory.Delete(folder, recursive: true);
+                        }
+                        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                        {
+                            Logger.Warning(ex, "Could not remove partial install folder {Folder}", folder);
+                        }
                     }
                 }
-            }
 
-            throw;
+                throw;
+            }
         }
         finally
         {
+            InstallGate.Release();
             TryDeleteFile(tempFile);
         }
     }
