@@ -76,9 +76,19 @@ public sealed partial class MainWindow
             return;
         }
 
-        // Restores a saved session and loads the user's mods; the games fill the create form.
-        _ = _authController.RefreshProfileAsync();
+        _ = RestoreSessionAsync();
         _ = LoadCreatorGamesAsync();
+    }
+
+    /// <summary>
+    /// Restores a saved session and loads the user's mods; no sign-in follows, so the Looking To
+    /// Play cooldown and the live players are synced here as sign-in does.
+    /// </summary>
+    private async Task RestoreSessionAsync()
+    {
+        await _authController.RefreshProfileAsync();
+        await SyncLookingToPlayCooldownFromServerAsync();
+        await SyncRealtimeModPresenceAsync();
     }
 
     private async Task LoadCreatorGamesAsync()

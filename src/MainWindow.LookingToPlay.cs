@@ -194,12 +194,6 @@ public sealed partial class MainWindow
             try
             {
                 await _lookingToPlayService.LoadConfigurationAsync();
-                // This also runs after a stored session is restored at start, which no sign-in
-                // follows, so the cooldown and the live players are synced here as well.
-                if (_supabaseService.IsSignedIn)
-                {
-                    await _lookingToPlayService.SyncCooldownFromServerAsync();
-                }
             }
             catch (Exception ex)
             {
@@ -208,7 +202,6 @@ public sealed partial class MainWindow
         }
 
         UpdateLookingToPlayButtonState();
-        await SyncRealtimeModPresenceAsync();
     }
 
     private async Task SyncLookingToPlayCooldownFromServerAsync()
