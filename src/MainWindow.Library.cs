@@ -420,11 +420,12 @@ public sealed partial class MainWindow
     private UIElement BuildPatchNotesContent(ActivityEntry entry)
     {
         var panel = new StackPanel { Spacing = 12 };
-        if (!string.IsNullOrWhiteSpace(entry.ImagePath))
+        // Header image URLs are typed by creators, so one that is not absolute is left out.
+        if (Uri.TryCreate(entry.ImagePath, UriKind.Absolute, out var imageUri))
         {
             panel.Children.Add(new Image
             {
-                Source = new BitmapImage(new Uri(entry.ImagePath)),
+                Source = new BitmapImage(imageUri),
                 MaxHeight = 240,
                 Stretch = Stretch.Uniform,
                 HorizontalAlignment = HorizontalAlignment.Left,

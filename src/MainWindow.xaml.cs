@@ -463,7 +463,7 @@ public sealed partial class MainWindow
                 _workshopCoordinator.LoadModerationModsAsync(null);
                 break;
             case "setup":
-                ShowSection(home, library, workshop, settings, setupView, creatorView, moderationView, "setup");
+                ShowSetupTab();
                 break;
             case "settings":
                 ShowSection(home, library, workshop, settings, setupView, creatorView, moderationView, "settings");
@@ -920,7 +920,12 @@ public sealed partial class MainWindow
                 if (_selectedMod == null)
                 {
                     _preferences.LastSelectedModId = lastSelectedModId;
-                    if (!TryRestoreSelectedMod())
+                    // The first restore saved the id cleared, so the one restored now is saved again.
+                    if (TryRestoreSelectedMod())
+                    {
+                        SavePreferences();
+                    }
+                    else
                     {
                         SelectLibraryBaseMod();
                     }
@@ -1061,7 +1066,7 @@ public sealed partial class MainWindow
             }
         }
 
-        _settingsPage.LoadPreferences(_preferences);
+        _settingsPage.LoadPreferences(_preferencesService.Load());
         return Task.CompletedTask;
     }
 

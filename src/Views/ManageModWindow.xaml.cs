@@ -82,6 +82,8 @@ public sealed partial class ManageModWindow : Window
     private async void ListedToggle_Toggled(object sender, RoutedEventArgs e)
     {
         if (_viewModel.Mod is null) return;
+        // The binding switching the toggle to the mod's own value raises Toggled too.
+        if (ListedToggle.IsOn == _viewModel.Mod.IsListed) return;
 
         // Prompt if unlisting
         if (!ListedToggle.IsOn)
