@@ -138,13 +138,7 @@ public sealed partial class MainWindow
     private void UpdateModeratorFeatures() => RunOnUiThread(() =>
     {
         var isModerator = _supabaseService.IsModerator;
-        var item = GetControl<NavigationViewItem>("ModerationNavItem")
-            ?? GetControl<NavigationView>("TopNav")?.MenuItems.OfType<NavigationViewItem>()
-                .FirstOrDefault(i => string.Equals(i.Tag as string, "moderation", StringComparison.OrdinalIgnoreCase));
-        if (item != null)
-        {
-            item.Visibility = isModerator ? Visibility.Visible : Visibility.Collapsed;
-        }
+        ModerationNavItem.Visibility = isModerator ? Visibility.Visible : Visibility.Collapsed;
 
         CreatorView.SetUser(_supabaseService.IsSignedIn ? CurrentUserName() : null, isModerator);
         if (!isModerator && _activeSection == "moderation")

@@ -946,7 +946,6 @@ public sealed partial class MainWindow
 
     private void MainWindow_Closed(object sender, WindowEventArgs args)
     {
-        (_supabaseService as IDisposable)?.Dispose();
         _httpClient.Dispose();
     }
 
@@ -1241,7 +1240,7 @@ public sealed partial class MainWindow
         var items = new List<object>();
         foreach (var game in _menuItems)
         {
-            items.Add(new ModMenuSectionHeader { Title = game.DisplayName, GameId = game.Id, HasUpdate = game.HasUpdate });
+            items.Add(new ModMenuSectionHeader { Title = game.DisplayName, HasUpdate = game.HasUpdate });
             items.AddRange(game.Mods);
         }
 

@@ -6,7 +6,6 @@ namespace Haruspis.Models;
 public sealed class ModMenuSectionHeader
 {
     public string Title { get; set; } = string.Empty;
-    public string GameId { get; set; } = string.Empty;
     public bool HasUpdate { get; set; }
 
     public string UpdateBadge => HasUpdate ? "Update" : string.Empty;

@@ -201,32 +201,22 @@ public sealed class StandInServer : IAsyncDisposable
         return Results.NoContent();
     }
 
-    private JsonObject UserJson(JsonObject user)
+    private static JsonObject UserJson(JsonObject user)
     {
-        lock (_gate)
+        var appMetadata = new JsonObject { ["provider"] = "discord", ["providers"] = new JsonArray("discord") };
+        if (user["role"] != null)
         {
-            var profile = Find("profiles", user["id"]);
-            var appMetadata = new JsonObject { ["provider"] = "discord", ["providers"] = new JsonArray("discord") };
-            if (user["role"] != null)
-            {
-                appMetadata["role"] = user["role"]!.DeepClone();
-            }
-
-            return new JsonObject
-            {
-                ["id"] = user["id"]!.DeepClone(),
-                ["aud"] = "authenticated",
-                ["role"] = "authenticated",
-                ["email"] = user["email"]?.DeepClone(),
-                ["app_metadata"] = appMetadata,
-                ["user_metadata"] = new JsonObject
-                {
-                    ["full_name"] = profile?["display_name"]?.DeepClone(),
-                    ["avatar_url"] = profile?["avatar_url"]?.DeepClone(),
-                    ["provider_id"] = profile?["discord_user_id"]?.DeepClone()
-                }
-            };
+            appMetadata["role"] = user["role"]!.DeepClone();
         }
+
+        return new JsonObject
+        {
+            ["id"] = user["id"]!.DeepClone(),
+            ["aud"] = "authenticated",
+            ["role"] = "authenticated",
+            ["email"] = user["email"]?.DeepClone(),
+            ["app_metadata"] = appMetadata
+        };
     }
 
     /// <summary>The bearer's user; Invalid for an unknown or expired token (the anon key is anonymous).</summary>
@@ -282,19 +272,13 @@ public sealed class StandInServer : IAsyncDisposable
                 return Results.Json(new JsonArray(rows.Select(r => (JsonNode)Project(table, r, select.Length == 0 ? "*" : select)).ToArray()));
             }
 
-            if (Views.Contains(table))
-            {
-                return Error(405, $"cannot change view {table}");
-            }
-
             if (user == null)
             {
                 return Error(401, "permission denied: sign in first");
             }
 
             var targets = method == "POST"
-                ? (body is JsonArray array ? array.Select(n => n!.AsObject()) : [body!.AsObject()])
-                    .Select(r => WithDefaults(table, r.DeepClone().AsObject(), user)).ToList()
+                ? [WithDefaults(table, body!.DeepClone().AsObject(), user)]
                 : _tables[table].Where(r => Matches(r, query)).ToList();
             // As row security's USING and WITH CHECK: the row as it is and as a change leaves it.
             if (targets.Any(r => !CanWrite(table, r, user)
@@ -461,43 +445,25 @@ public sealed class StandInServer : IAsyncDisposable
 
     private static bool Test(JsonNode? node, string filter)
     {
-        var negate = filter.StartsWith("not.");
-        if (negate) filter = filter[4..];
         var dot = filter.IndexOf('.');
         if (dot < 0) return false;
         var (op, value, text) = (filter[..dot], filter[(dot + 1)..], Text(node));
-        var result = op switch
+        return op switch
         {
             "eq" => string.Equals(text, value, StringComparison.OrdinalIgnoreCase),
-            "neq" => !string.Equals(text, value, StringComparison.OrdinalIgnoreCase),
-            "gt" => node != null && Compare(node, value) > 0,
-            "gte" => node != null && Compare(node, value) >= 0,
-            "lt" => node != null && Compare(node, value) < 0,
-            "lte" => node != null && Compare(node, value) <= 0,
-            "like" or "ilike" => text != null && Regex.IsMatch(text,
-                "^" + Regex.Escape(value).Replace("\\*", ".*").Replace("%", ".*") + "$",
-                op == "ilike" ? RegexOptions.IgnoreCase : RegexOptions.None),
-            "is" => value == "null" ? node == null : string.Equals(text, value, StringComparison.OrdinalIgnoreCase),
-            "in" => value.Trim('(', ')').Split(',').Contains(text, StringComparer.OrdinalIgnoreCase),
+            "ilike" => text != null
+                && Regex.IsMatch(text, "^" + Regex.Escape(value).Replace("\\*", ".*") + "$", RegexOptions.IgnoreCase),
             _ => false
         };
-        return negate ? !result : result;
     }
 
+    /// <summary>Orders by the one column the app's calls name, as column.asc or column.desc.</summary>
     private static IEnumerable<JsonObject> Order(IEnumerable<JsonObject> rows, string? order)
     {
-        IOrderedEnumerable<JsonObject>? sorted = null;
-        foreach (var term in (order ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries))
-        {
-            var parts = term.Split('.');
-            var desc = parts.Contains("desc");
-            Func<JsonObject, JsonNode?> key = r => r[parts[0]];
-            sorted = sorted == null
-                ? desc ? rows.OrderByDescending(key, NodeOrder) : rows.OrderBy(key, NodeOrder)
-                : desc ? sorted.ThenByDescending(key, NodeOrder) : sorted.ThenBy(key, NodeOrder);
-        }
-
-        return sorted ?? rows;
+        if (string.IsNullOrEmpty(order)) return rows;
+        var parts = order.Split('.');
+        Func<JsonObject, JsonNode?> key = r => r[parts[0]];
+        return parts.Contains("desc") ? rows.OrderByDescending(key, NodeOrder) : rows.OrderBy(key, NodeOrder);
     }
 
     /// <summary>Applies select: columns, * and embedded child tables such as game_builds(*).</summary>
@@ -718,11 +684,9 @@ public sealed class StandInServer : IAsyncDisposable
     private static int Compare(JsonNode? a, JsonNode? b)
     {
         if (a == null || b == null) return a == null ? (b == null ? 0 : 1) : -1;
-        return Compare(a, Text(b)!);
-    }
-
-    private static int Compare(JsonNode a, string b) =>
-        double.TryParse(Text(a), System.Globalization.CultureInfo.InvariantCulture, out var x) && double.TryParse(b, System.Globalization.CultureInfo.InvariantCulture, out var y)
+        return double.TryParse(Text(a), System.Globalization.CultureInfo.InvariantCulture, out var x)
+            && double.TryParse(Text(b), System.Globalization.CultureInfo.InvariantCulture, out var y)
             ? x.CompareTo(y)
-            : string.CompareOrdinal(Text(a), b);
+            : string.CompareOrdinal(Text(a), Text(b));
+    }
 }
