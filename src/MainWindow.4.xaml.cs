@@ -61,9 +61,6 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
 
         if (welcomeResult == ContentDialogResult.Primary)
         {
-            // The platform is captured before setup so the change can be applied against the old
-            // value once the window closes.
-            var previousPlatform = _preferences.HaloWars1Platform;
             _setupInProgress = true;
             var setupWindow = new SetupWindow(_preferencesService)
             {
@@ -78,22 +75,8 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
 
             await closedTcs.Task;
             // Setup writes through the service, so the in-memory copy is stale and must be
-            // reloaded before anything reads it.
-            _preferences = _preferencesService.Load();
-            // The flag is cleared so the deduplication runs again on the reloaded list instead of
-            // being skipped.
-            _installedModsDeduped = false;
-            DeduplicateInstalledMods();
-            ApplyHaloWars1PlatformPreference(previousPlatform);
-            _discordService.ApplyPreferences(_preferences.DiscordStatusEnabled);
-            // The menu is rebuilt from the new preferences; selection is restored after it,
-            // because the restored mod must exist in the rebuilt menu.
-            BuildMenu(forceRefresh: true);
-
-            if (!TryRestoreSelectedMod())
-            {
-                SelectLibraryBaseMod();
-            }
+            // reloaded and applied before anything reads it.
+            ApplyPreferences(_preferencesService.Load());
             // Cleared only after the rebuild and selection, and before the update check.
             _setupInProgress = false;
             RequestAppUpdateCheck();

@@ -23,8 +23,7 @@ public sealed partial class MainWindow
     {
         _creatorEnabled = !IsOfflineMode
             && !string.IsNullOrWhiteSpace(_supabaseOptions.Url)
-            && !string.IsNullOrWhiteSpace(_supabaseOptions.AnonKey)
-            && !_supabaseOptions.AnonKey.Contains("YOUR_SUPABASE_ANON_KEY", StringComparison.OrdinalIgnoreCase);
+            && _supabaseOptions.HasAnonKey;
 
         _authController = new AuthController(
             Logger,

@@ -161,7 +161,7 @@ public sealed partial class MainWindow
             _activePlaySessionStart = null;
             _navigationLocked = false;
             _discordService.ClearPlaying();
-            _ = SyncRealtimeModPresenceAsync();
+            // Reselecting also syncs the live players, now that this player has stopped.
             UpdateSelectedMod(_selectedMod);
         }
     }
@@ -310,14 +310,7 @@ public sealed partial class MainWindow
 
     private Task ShowModVerificationDialogAsync(ModChecksumReport report) => ShowChecksumReportDialogAsync(report);
 
-    private async Task ShowManifestChecksumDialogAsync(string message)
-    {
-        var dialog = CreateThemedDialog();
-        dialog.Title = "Verify mod files";
-        dialog.Content = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap };
-        dialog.CloseButtonText = "OK";
-        await dialog.ShowAsync();
-    }
+    private Task ShowManifestChecksumDialogAsync(string message) => ShowFriendlyDialogAsync("Verify mod files", message);
 
     private async void PackSelectedButton_Click(object sender, RoutedEventArgs e)
     {
@@ -525,12 +518,11 @@ public sealed partial class MainWindow
 
             RemoveModFromMenu(update.Id);
             AddInstalledModToMenu(update);
-            var refreshed = _menuItems.SelectMany(menu => menu.Mods).FirstOrDefault(m => m.Id == update.Id);
-            UpdateSelectedMod(refreshed ?? update);
-            var modsList = GetControl<ListView>("ModsList");
-            if (modsList != null && refreshed != null)
+            // The menu's rebuild already moved a selection of this mod to its new entry; only the
+            // panel is refreshed, so an update from a workshop card leaves the selection alone.
+            if (_selectedMod?.Id == update.Id)
             {
-                modsList.SelectedItem = refreshed;
+                UpdateSelectedMod(_selectedMod);
             }
 
             ToggleUpdateInfoBar(_menuItems.Sum(game => game.Mods.Count(m => m.HasUpdate)));

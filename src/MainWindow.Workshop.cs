@@ -147,8 +147,7 @@ public sealed partial class MainWindow
     /// </summary>
     private async void WorkshopView_DiscoverDownloadRequested(object sender, RoutedEventArgs e)
     {
-        var element = sender as FrameworkElement;
-        if ((element?.DataContext ?? element?.Tag) is not ModEntry entry
+        if ((sender as FrameworkElement)?.DataContext is not ModEntry entry
             || entry.DownloadProgress > 0 && entry.DownloadProgress < 100)
         {
             return;

@@ -75,7 +75,7 @@ public sealed partial class MainWindow
         _localModScanner = new LocalModScanner(_metadataService);
         _supabaseOptions = AppConfiguration.ReadSupabaseOptions(_configuration);
         // Created offline too, so no caller needs a null check; offline nothing calls it.
-        _supabaseService = new SupabaseService(_supabaseOptions, new SecureStorageService("Haruspis"), ExternalUriLauncher.LaunchAsync);
+        _supabaseService = new SupabaseService(_supabaseOptions, new SecureStorageService("Haruspis"), ExternalUriLauncher.LaunchOrThrowAsync);
         _supabaseMappingService = new SupabaseMappingService(_supabaseOptions);
         _workshopCoordinator = new WorkshopCoordinator(
             _supabaseService, _supabaseOptions, _supabaseMappingService, _workshopViewModel, IsBaseGame);
@@ -310,6 +310,8 @@ public sealed partial class MainWindow
         var tracked = _workshopCoordinator.WorkshopMods.FirstOrDefault(m => m.Id == modId);
         if (tracked != null)
         {
+            // Only installed mods are flagged for updates, so the card's flag goes with the install.
+            tracked.HasUpdate = false;
             tracked.SetInstalled(false);
             // Progress is reset as well, so a reinstall does not show the old bar.
             tracked.SetDownloadProgress(0);
@@ -814,7 +816,7 @@ public sealed partial class MainWindow
         }
 
         _setupInProgress = true;
-        _setupPage?.LoadPreferences(_preferences);
+        _setupPage?.LoadPreferences(_preferencesService.Load());
         // The setup wizard clears the navigation lock, so the user can move away from setup.
         _navigationLocked = false;
         ShowSection(home, library, workshop, settings, setupView, creatorView, moderationView, "setup");
@@ -950,8 +952,7 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// Finds a named element in the window, in the section controls' own name scopes, or anywhere
-    /// in the visual tree (pages hosted in code).
+    /// Finds a named element in the window or in the section controls' own name scopes.
     /// </summary>
     private T? GetControl<T>(string name) where T : class
     {
@@ -966,35 +967,7 @@ public sealed partial class MainWindow
         }
 
         FrameworkElement[] sections = [HomeView, LibraryView, WorkshopView, SettingsView, SetupView, CreatorView, ModerationView];
-        return sections.Select(section => section.FindName(name)).OfType<T>().FirstOrDefault()
-            ?? FindInVisualTree<T>(root, name);
-    }
-
-    private static T? FindInVisualTree<T>(DependencyObject parent, string name) where T : class
-    {
-        for (var i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
-        {
-            var child = VisualTreeHelper.GetChild(parent, i);
-            if (child is FrameworkElement element)
-            {
-                if (element.Name == name && element is T match)
-                {
-                    return match;
-                }
-
-                if (element is UserControl && element.FindName(name) is T scoped)
-                {
-                    return scoped;
-                }
-            }
-
-            if (FindInVisualTree<T>(child, name) is T nested)
-            {
-                return nested;
-            }
-        }
-
-        return null;
+        return sections.Select(section => section.FindName(name)).OfType<T>().FirstOrDefault();
     }
 
     private void SavePreferences()
@@ -1031,8 +1004,8 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// The one place saved preferences take effect, for the Settings page, the setup tab and the
-    /// Preferences window alike.
+    /// The one place saved preferences take effect, for the Settings page, the setup tab, the
+    /// first-run setup window and the Preferences window alike.
     /// </summary>
     private void ApplyPreferences(Preferences saved)
     {

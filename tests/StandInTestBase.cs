@@ -42,6 +42,7 @@ public abstract class StandInTestBase : IAsyncLifetime
         _server.SignInAs(userKey);
         var service = NewService(storage);
         await service.SignInWithDiscordAsync();
+        await service.InitializeAsync();
         return service;
     }
 

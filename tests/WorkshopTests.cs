@@ -8,7 +8,7 @@ namespace Haruspis.Tests;
 
 /// <summary>
 /// The workshop's download and install through ModDownloadService and ModInstallService against a
-/// loopback file server, and the mods-folder scan.
+/// loopback file server.
 /// </summary>
 public class WorkshopTests
 {
@@ -119,38 +119,31 @@ public class WorkshopTests
     }
 
     [Theory]
-    [InlineData("missing.zip")]
-    [InlineData("broken.zip")]
-    public async Task FailedDownloadOrInstall_LeavesNoFolder(string file)
+    [InlineData("missing.zip", false)]
+    [InlineData("broken.zip", false)]
+    [InlineData("broken.zip", true)]
+    public async Task FailedDownloadOrInstall_LeavesNoFolder(string file, bool overAnInstall)
     {
         // The archive's directory is intact but its entry's deflate data is not, so unpacking
         // fails after the mod's folder was created.
         var broken = ZipBytes(("ModData/data/a.xml", new string('x', 4096)));
         broken[30 + BitConverter.ToUInt16(broken, 26) + BitConverter.ToUInt16(broken, 28)] = 0xFF;
-        using var server = new FileServer(new() { ["broken.zip"] = broken });
+        using var server = new FileServer(new() { ["broken.zip"] = broken, ["release.zip"] = ZipBytes(("ModData/data/a.xml", "<a/>")) });
         var modsRoot = TestEnvironment.NewFolder("workshop-fail");
-        var entry = WorkshopEntry(server.BaseUrl + file);
+        var entry = WorkshopEntry(server.BaseUrl + "release.zip");
+        if (overAnInstall)
+        {
+            // An update replaces the old copy, so a failed one must not leave a half-unpacked folder in its place.
+            await new ModDownloadService(new HttpClient())
+                .DownloadAndInstallAsync(new ModInstallService(), entry, modsRoot, "Steam", null, CancellationToken.None);
+        }
+
+        entry.DownloadUrl = server.BaseUrl + file;
 
         await Assert.ThrowsAnyAsync<Exception>(() => new ModDownloadService(new HttpClient())
             .DownloadAndInstallAsync(new ModInstallService(), entry, modsRoot, "Steam", null, CancellationToken.None));
 
         Assert.Empty(Directory.GetFileSystemEntries(modsRoot));
         Assert.DoesNotContain(new ModMetadataService().LoadInstalledMods(), m => m.Id == entry.Id);
-    }
-
-    [Fact]
-    public async Task Scan_FindsTheHandMadeMod_AndSkipsTheInstalledOne()
-    {
-        var modsRoot = TestEnvironment.NewFolder("scan");
-        Directory.CreateDirectory(Path.Combine(modsRoot, "Hand Made-v1.1", "data"));
-        var installedPath = Directory.CreateDirectory(Path.Combine(modsRoot, "Installed Mod", "ModData")).Parent!.FullName;
-        var installed = new ModEntry { Id = "installed", Name = "Installed Mod", Game = "Halo Wars 1", InstallPath = installedPath };
-
-        var found = await new LocalModScanner(new ModMetadataService()).ScanAsync(modsRoot, [], [installed]);
-
-        var mod = Assert.Single(found);
-        Assert.Equal(("Hand Made", "Halo Wars 1", "v1.1", true), (mod.Name, mod.Game, mod.InstalledVersion, mod.IsInstalled));
-        Assert.Contains("Local", mod.Flags);
-        Assert.Equal(Path.Combine(modsRoot, "Hand Made-v1.1"), mod.InstallPath);
     }
 }

@@ -35,7 +35,7 @@ public sealed class GameLauncher
     /// </summary>
     public static string BuildLaunchTarget(string? platform, string? steamAppId, string? storeAppUserModelId)
     {
-        return platform?.Contains("store", StringComparison.OrdinalIgnoreCase) == true
+        return ModInstallService.IsStorePlatform(platform)
             ? $"shell:AppsFolder\\{storeAppUserModelId}"
             : $"steam://rungameid/{steamAppId}";
     }

@@ -9,7 +9,6 @@ namespace Haruspis.Services;
 /// </summary>
 public sealed class ModDownloadService
 {
-    private static readonly SemaphoreSlim InstallGate = new(1, 1);
     private static readonly ILogger Logger = Log.ForContext<ModDownloadService>();
 
     private readonly HttpClient _httpClient;
@@ -74,48 +73,19 @@ public sealed class ModDownloadService
     /// <summary>
     /// Downloads mod.DownloadUrl and installs it with installService into modsRoot, returning the
     /// install folder. Progress runs 0..80 for the download and 80..100 for the install. On any
-    /// failure the temporary file and every folder the install created under modsRoot are removed
+    /// failure the temporary file is removed, and the install removes its own partial folder,
     /// before the exception propagates, so nothing is left half installed.
     /// </summary>
     public async Task<string> DownloadAndInstallAsync(ModInstallService installService, ModEntry mod, string modsRoot, string platformPreference, IProgress<double>? progress, CancellationToken token)
     {
         var tempFile = await DownloadAsync(mod.DownloadUrl, progress == null ? null : new ScaledProgress(progress, 0, 0.8), token).ConfigureAwait(false);
-        // One install at a time, so a failed one removes only the folders it created itself.
-        await InstallGate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
         try
         {
-            var existingFolders = Directory.Exists(modsRoot)
-                ? new HashSet<string>(Directory.GetDirectories(modsRoot), StringComparer.OrdinalIgnoreCase)
-                : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            try
-            {
-                return await installService.InstallAsync(mod, tempFile, modsRoot, platformPreference,
-                    progress == null ? null : new ScaledProgress(progress, 80, 0.2), token).ConfigureAwait(false);
-            }
-            catch
-            {
-                foreach (var folder in Directory.Exists(modsRoot) ? Directory.GetDirectories(modsRoot) : [])
-                {
-                    if (!existingFolders.Contains(folder))
-                    {
-                        Logger.Information("Removing partial install folder {Folder}", folder);
-                        try
-                        {
-                            Directory.Delete(folder, recursive: true);
-                        }
-                        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                        {
-                            Logger.Warning(ex, "Could not remove partial install folder {Folder}", folder);
-                        }
-                    }
-                }
-
-                throw;
-            }
+            return await installService.InstallAsync(mod, tempFile, modsRoot, platformPreference,
+                progress == null ? null : new ScaledProgress(progress, 80, 0.2), token).ConfigureAwait(false);
         }
         finally
         {
-            InstallGate.Release();
             TryDeleteFile(tempFile);
         }
     }

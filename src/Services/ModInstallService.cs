@@ -102,73 +102,82 @@ namespace Haruspis.Services
 
             // Only a downloaded file is deleted afterwards; a folder source is copied and kept.
             var shouldDeleteDownload = File.Exists(downloadedPath);
-            if (File.Exists(downloadedPath) && Path.GetExtension(downloadedPath).Equals(".zip", StringComparison.OrdinalIgnoreCase))
+            try
             {
-                Logger.Information("Extracting archive {Archive} into {TargetFolder}", downloadedPath, targetFolder);
-                try
+                if (File.Exists(downloadedPath) && Path.GetExtension(downloadedPath).Equals(".zip", StringComparison.OrdinalIgnoreCase))
                 {
-                    // Extraction is synchronous, so it runs on the thread pool to keep the
-                    // caller's thread free; the token is also checked between entries and buffers.
-                    await Task.Run(() => ExtractArchiveAsync(downloadedPath, stagingFolder, progress, cancellationToken), cancellationToken).ConfigureAwait(false);
-                }
-                catch (UnauthorizedAccessException)
-                {
-                    throw new InvalidOperationException("Haruspis does not have permission to unpack this mod. Check your mods folder permissions or choose a different folder.");
-                }
-                catch (InvalidDataException ex)
-                {
-                    throw new InvalidOperationException("Downloaded zip archive is invalid or corrupted. Please re-download and try again.", ex);
-                }
-            }
-            else if (Directory.Exists(downloadedPath))
-            {
-                shouldDeleteDownload = false;
-                Logger.Information("Replacing {TargetFolder} with contents of {Source}", targetFolder, downloadedPath);
-                DeleteDirectorySafe(stagingFolder);
-                CopyDirectory(downloadedPath, stagingFolder);
-            }
-            else
-            {
-                Directory.CreateDirectory(stagingFolder);
-                var fileName = Path.GetFileName(downloadedPath);
-                if (!string.IsNullOrWhiteSpace(fileName))
-                {
-                    var destination = Path.Combine(stagingFolder, fileName);
-                    Logger.Information("Copying downloaded file {Source} to {Destination}", downloadedPath, destination);
+                    Logger.Information("Extracting archive {Archive} into {TargetFolder}", downloadedPath, targetFolder);
                     try
                     {
-                        await CopyFileAsync(downloadedPath, destination, progress, cancellationToken).ConfigureAwait(false);
+                        // Extraction is synchronous, so it runs on the thread pool to keep the
+                        // caller's thread free; the token is also checked between entries and buffers.
+                        await Task.Run(() => ExtractArchiveAsync(downloadedPath, stagingFolder, progress, cancellationToken), cancellationToken).ConfigureAwait(false);
                     }
                     catch (UnauthorizedAccessException)
                     {
-                        throw new InvalidOperationException("Haruspis does not have permission to write into the mods folder. Check folder permissions or choose a different folder.");
+                        throw new InvalidOperationException("Haruspis does not have permission to unpack this mod. Check your mods folder permissions or choose a different folder.");
                     }
+                    catch (InvalidDataException ex)
+                    {
+                        throw new InvalidOperationException("Downloaded zip archive is invalid or corrupted. Please re-download and try again.", ex);
+                    }
+                }
+                else if (Directory.Exists(downloadedPath))
+                {
+                    shouldDeleteDownload = false;
+                    Logger.Information("Replacing {TargetFolder} with contents of {Source}", targetFolder, downloadedPath);
+                    DeleteDirectorySafe(stagingFolder);
+                    CopyDirectory(downloadedPath, stagingFolder);
                 }
                 else
                 {
-                    // A path with no file name has nothing to copy; progress still reaches 100 so
-                    // the caller does not wait.
-                    progress?.Report(100);
+                    Directory.CreateDirectory(stagingFolder);
+                    var fileName = Path.GetFileName(downloadedPath);
+                    if (!string.IsNullOrWhiteSpace(fileName))
+                    {
+                        var destination = Path.Combine(stagingFolder, fileName);
+                        Logger.Information("Copying downloaded file {Source} to {Destination}", downloadedPath, destination);
+                        try
+                        {
+                            await CopyFileAsync(downloadedPath, destination, progress, cancellationToken).ConfigureAwait(false);
+                        }
+                        catch (UnauthorizedAccessException)
+                        {
+                            throw new InvalidOperationException("Haruspis does not have permission to write into the mods folder. Check folder permissions or choose a different folder.");
+                        }
+                    }
+                    else
+                    {
+                        // A path with no file name has nothing to copy; progress still reaches 100 so
+                        // the caller does not wait.
+                        progress?.Report(100);
+                    }
                 }
-            }
 
-            var sourcePath = ResolveModDataPath(targetFolder);
+                var sourcePath = ResolveModDataPath(targetFolder);
 
-            if (IsHaloWars1(mod))
-            {
-                if (IsStorePlatform(platform))
+                if (IsHaloWars1(mod))
                 {
-                    // Store installs are moved into the store LocalState folder, so the returned
-                    // path may differ from the one built above and the data path must be resolved
-                    // again.
-                    targetFolder = EnsureHaloWars1StoreLocation(mod, targetFolder, platform);
-                    sourcePath = ResolveModDataPath(targetFolder);
+                    if (IsStorePlatform(platform))
+                    {
+                        // Store installs are moved into the store LocalState folder, so the returned
+                        // path may differ from the one built above and the data path must be resolved
+                        // again.
+                        targetFolder = EnsureHaloWars1StoreLocation(mod, targetFolder, platform);
+                        sourcePath = ResolveModDataPath(targetFolder);
+                    }
+                }
+                else if (IsHaloWars2(mod))
+                {
+                    Logger.Information("Applying Halo Wars 2 package for {ModName} from {Source}", mod.Name, sourcePath);
+                    ApplyHaloWars2Package(sourcePath);
                 }
             }
-            else if (IsHaloWars2(mod))
+            catch
             {
-                Logger.Information("Applying Halo Wars 2 package for {ModName} from {Source}", mod.Name, sourcePath);
-                ApplyHaloWars2Package(sourcePath);
+                // A failed unpack or copy takes its partial folder with it; the old copy is already gone.
+                DeleteDirectorySafe(targetFolder);
+                throw;
             }
 
             // The final 100 is reported after the game-specific steps so progress does not finish
@@ -976,7 +985,7 @@ namespace Haruspis.Services
             "\t</civ>\r\n" +
             "</playerColors>";
 
-        private static bool IsStorePlatform(string? platform) =>
+        internal static bool IsStorePlatform(string? platform) =>
             !string.IsNullOrWhiteSpace(platform) && platform.Contains("store", StringComparison.OrdinalIgnoreCase);
 
         /// <summary>

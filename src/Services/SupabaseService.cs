@@ -58,7 +58,7 @@ public sealed class SupabaseService : ISupabaseService
 
         try
         {
-            if (session.ExpiresAt <= DateTimeOffset.UtcNow.AddMinutes(1))
+            if (IsExpiring(session))
             {
                 session = await RefreshSessionAsync(session, cancellationToken);
             }
@@ -121,9 +121,9 @@ public sealed class SupabaseService : ISupabaseService
             new Dictionary<string, string> { ["auth_code"] = code, ["code_verifier"] = verifier },
             anonymous: true,
             cancellationToken: cancellationToken);
-        var session = SaveSession(token!);
-        await LoadUserAsync(session, cancellationToken);
-        Logger.Information("Signed in to Supabase as {UserId}", session.UserId);
+        // The user and profile are loaded by the InitializeAsync that follows a sign-in.
+        CurrentSession = SaveSession(token!);
+        Logger.Information("Signed in to Supabase as {UserId}", CurrentSession.UserId);
     }
 
     public async Task SignOutAsync(CancellationToken cancellationToken = default)
@@ -375,15 +375,16 @@ public sealed class SupabaseService : ISupabaseService
 
     /// <summary>
     /// One refresh at a time: a refresh token is good once, so calls that find the session expired
-    /// together take the session the first of them refreshed.
+    /// together take the session the first of them refreshed (and stored, when no session is
+    /// loaded yet at start).
     /// </summary>
     private async Task<SupabaseSession> RefreshSessionAsync(SupabaseSession expired, CancellationToken cancellationToken)
     {
         await _refreshGate.WaitAsync(cancellationToken);
         try
         {
-            var current = CurrentSession ?? expired;
-            if (current.ExpiresAt > DateTimeOffset.UtcNow.AddMinutes(1))
+            var current = CurrentSession ?? LoadStoredSession() ?? expired;
+            if (!IsExpiring(current))
             {
                 return current;
             }
@@ -410,6 +411,8 @@ public sealed class SupabaseService : ISupabaseService
             _refreshGate.Release();
         }
     }
+
+    private static bool IsExpiring(SupabaseSession session) => session.ExpiresAt <= DateTimeOffset.UtcNow.AddMinutes(1);
 
     private SupabaseSession SaveSession(TokenResponse token)
     {
@@ -483,7 +486,7 @@ public sealed class SupabaseService : ISupabaseService
 
     private async Task<HttpResponseMessage> SendRawAsync(HttpMethod method, string path, object? body, bool anonymous, bool representation, CancellationToken cancellationToken)
     {
-        if (!anonymous && CurrentSession is { } session && session.ExpiresAt <= DateTimeOffset.UtcNow.AddMinutes(1))
+        if (!anonymous && CurrentSession is { } session && IsExpiring(session))
         {
             await RefreshSessionAsync(session, cancellationToken);
         }

@@ -172,8 +172,7 @@ public sealed class WorkshopCoordinator
 
         // A blank or placeholder key is reported as a configuration issue rather than an error.
         // The filter still runs so that the view empties.
-        if (string.IsNullOrWhiteSpace(_supabaseOptions.AnonKey)
-            || _supabaseOptions.AnonKey.Contains("YOUR_SUPABASE_ANON_KEY", StringComparison.OrdinalIgnoreCase))
+        if (!_supabaseOptions.HasAnonKey)
         {
             _workshopMods.Clear();
             OnWorkshopRefreshed(new WorkshopRefreshResult(

@@ -222,13 +222,4 @@ public sealed class ManageModViewModel : ObservableViewModel
         Logger.Error(ex, "{Failure} for mod {ModId}", failure, _modId);
         StatusMessage = $"{failure}: {ex.Message}";
     }
-
-    private static void Replace<T>(ObservableCollection<T> target, IEnumerable<T> items)
-    {
-        target.Clear();
-        foreach (var item in items)
-        {
-            target.Add(item);
-        }
-    }
 }

@@ -64,18 +64,20 @@ public sealed class ModPreviewViewModel : ObservableViewModel
             }
 
             Mod = mod;
-            Releases.Clear();
-            foreach (var release in releases)
-            {
-                Releases.Add(release);
-            }
+            Replace(Releases, releases);
 
             StatusMessage = mod is null
                 ? showPublic ? "This mod is not public (unlisted or not published)." : "Mod not found."
                 : showPublic ? "Public view" : "Owner's view, unlisted releases included";
         }
-        catch (Exception ex) when (ex is not OperationCanceledException && version == _loadVersion)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
+            // A load that a newer one replaced reports nothing, as it shows nothing.
+            if (version != _loadVersion)
+            {
+                return;
+            }
+
             Logger.Error(ex, "Failed to load the preview of mod {ModId}", modId);
             StatusMessage = $"Failed to load the mod: {ex.Message}";
         }

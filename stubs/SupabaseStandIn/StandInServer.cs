@@ -18,9 +18,9 @@ public sealed class StandInServer : IAsyncDisposable
 {
     private static readonly string[] Views = ["workshop_mod_cards", "mods_with_latest_release"];
     private static readonly string[] Reserved = ["select", "order", "offset", "limit"];
-    private static readonly Comparer<JsonNode?> NodeOrder = Comparer<JsonNode?>.Create(Compare);
 
     private readonly object _gate = new();
+    private readonly SemaphoreSlim _presenceOrder = new(1, 1);
     private readonly Dictionary<string, List<JsonObject>> _tables = new();
     private readonly List<JsonObject> _users = new();
     private readonly Dictionary<string, (JsonObject User, string Challenge)> _codes = new();
@@ -60,10 +60,10 @@ public sealed class StandInServer : IAsyncDisposable
     }
 
     /// <summary>Starts a fresh stand-in on 127.0.0.1 (port 0 picks a free one), signing in as "creator".</summary>
-    public static async Task<StandInServer> StartAsync(int port = 0)
+    public static async Task<StandInServer> StartAsync()
     {
         var server = new StandInServer("creator");
-        await server.ListenAsync(port);
+        await server.ListenAsync(0);
         return server;
     }
 
@@ -278,7 +278,7 @@ public sealed class StandInServer : IAsyncDisposable
             }
 
             var targets = method == "POST"
-                ? [WithDefaults(table, body!.DeepClone().AsObject(), user)]
+                ? [WithDefaults(table, body!.AsObject())]
                 : _tables[table].Where(r => Matches(r, query)).ToList();
             // As row security's USING and WITH CHECK: the row as it is and as a change leaves it.
             if (targets.Any(r => !CanWrite(table, r, user)
@@ -300,11 +300,6 @@ public sealed class StandInServer : IAsyncDisposable
                         break;
                     case "DELETE":
                         _tables[table].Remove(row);
-                        if (table == "mods")
-                        {
-                            foreach (var child in new[] { "mod_releases", "mod_feed_entries", "mod_stats" })
-                                _tables[child].RemoveAll(c => Same(c["mod_id"], row["id"]));
-                        }
                         break;
                 }
             }
@@ -356,9 +351,8 @@ public sealed class StandInServer : IAsyncDisposable
         "workshop_mod_cards" => _tables["mods"].Where(PublicMod).Select(Card).ToList(),
         "mods_with_latest_release" => _tables["mods"].Where(m => PublicMod(m) || CanWriteMod(m, user))
             .Select(m => WithLatest(m, LatestRelease(m, listedOnly: !CanWriteMod(m, user)))).ToList(),
-        "mods" => _tables["mods"].Where(m => PublicMod(m) || CanWriteMod(m, user)).ToList(),
         "mod_releases" or "mod_feed_entries" => _tables[table]
-            .Where(r => (Bool(r["is_listed"]) && Find("mods", r["mod_id"]) is { } m && PublicMod(m)) || CanWriteMod(Find("mods", r["mod_id"]), user)).ToList(),
+            .Where(r => Find("mods", r["mod_id"]) is { } m && ((Bool(r["is_listed"]) && PublicMod(m)) || CanWriteMod(m, user))).ToList(),
         "discord_ltp_config" => user == null ? [] : _tables[table].ToList(),
         _ => _tables[table].ToList()
     };
@@ -378,15 +372,12 @@ public sealed class StandInServer : IAsyncDisposable
 
     private static bool PublicMod(JsonObject mod) => Text(mod["status"]) == "published" && Bool(mod["is_listed"]);
 
-    private static JsonObject WithDefaults(string table, JsonObject row, JsonObject user)
+    private static JsonObject WithDefaults(string table, JsonObject row)
     {
         var now = DateTimeOffset.UtcNow.ToString("O");
         row["id"] ??= Guid.NewGuid().ToString();
         if (table == "mods")
         {
-            row["owner_id"] ??= user["id"]!.DeepClone();
-            row["status"] ??= "draft";
-            row["is_listed"] ??= false;
             row["tags"] ??= new JsonArray();
             row["updated_at"] = now;
         }
@@ -462,8 +453,8 @@ public sealed class StandInServer : IAsyncDisposable
     {
         if (string.IsNullOrEmpty(order)) return rows;
         var parts = order.Split('.');
-        Func<JsonObject, JsonNode?> key = r => r[parts[0]];
-        return parts.Contains("desc") ? rows.OrderByDescending(key, NodeOrder) : rows.OrderBy(key, NodeOrder);
+        Func<JsonObject, string?> key = r => Text(r[parts[0]]);
+        return parts.Contains("desc") ? rows.OrderByDescending(key, StringComparer.Ordinal) : rows.OrderBy(key, StringComparer.Ordinal);
     }
 
     /// <summary>Applies select: columns, * and embedded child tables such as game_builds(*).</summary>
@@ -521,7 +512,7 @@ public sealed class StandInServer : IAsyncDisposable
                 if (!result.EndOfMessage) continue;
                 var envelope = JsonNode.Parse(message.ToArray()) as JsonObject;
                 message.SetLength(0);
-                if (envelope != null) await SendAllAsync(HandleRealtime(connection, envelope));
+                if (envelope != null) await InOrderAsync(() => HandleRealtime(connection, envelope));
             }
         }
         catch (Exception ex) when (ex is WebSocketException or OperationCanceledException)
@@ -529,9 +520,10 @@ public sealed class StandInServer : IAsyncDisposable
         }
         finally
         {
-            List<(Connection, JsonObject)> leaves;
-            lock (_gate) leaves = _presence.Keys.ToList().SelectMany(topic => LeaveLocked(connection, topic)).ToList();
-            await SendAllAsync(leaves);
+            await InOrderAsync(() =>
+            {
+                lock (_gate) return _presence.Keys.ToList().SelectMany(topic => LeaveLocked(connection, topic)).ToList();
+            });
             if (socket.State == WebSocketState.CloseReceived)
             {
                 await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
@@ -549,9 +541,6 @@ public sealed class StandInServer : IAsyncDisposable
         {
             switch (Text(envelope["event"]))
             {
-                case "heartbeat":
-                    outgoing.Add((connection, Reply(topic, reference, "ok")));
-                    break;
                 case "phx_join":
                     if (UserForToken(Text(payload?["access_token"])).Invalid)
                     {
@@ -629,9 +618,21 @@ public sealed class StandInServer : IAsyncDisposable
     private static JsonObject Message(string topic, string eventName, JsonNode payload) =>
         new() { ["topic"] = topic, ["event"] = eventName, ["payload"] = payload, ["ref"] = null };
 
-    private static async Task SendAllAsync(List<(Connection Target, JsonObject Message)> messages)
+    /// <summary>
+    /// Works out presence messages and sends them before the next are worked out, so every client
+    /// gets them in the order they were made (a presence_state never overtakes a later diff).
+    /// </summary>
+    private async Task InOrderAsync(Func<List<(Connection Target, JsonObject Message)>> compute)
     {
-        foreach (var (target, message) in messages) await target.SendAsync(message);
+        await _presenceOrder.WaitAsync();
+        try
+        {
+            foreach (var (target, message) in compute()) await target.SendAsync(message);
+        }
+        finally
+        {
+            _presenceOrder.Release();
+        }
     }
 
     private sealed class Connection(WebSocket socket)
@@ -679,14 +680,4 @@ public sealed class StandInServer : IAsyncDisposable
     private static bool Bool(JsonNode? node) => node?.GetValueKind() == JsonValueKind.True;
 
     private static long Long(JsonNode? node) => node == null ? 0 : long.Parse(node.ToJsonString());
-
-    /// <summary>Numbers compare as numbers, everything else as text; null sorts last, as in Postgres.</summary>
-    private static int Compare(JsonNode? a, JsonNode? b)
-    {
-        if (a == null || b == null) return a == null ? (b == null ? 0 : 1) : -1;
-        return double.TryParse(Text(a), System.Globalization.CultureInfo.InvariantCulture, out var x)
-            && double.TryParse(Text(b), System.Globalization.CultureInfo.InvariantCulture, out var y)
-            ? x.CompareTo(y)
-            : string.CompareOrdinal(Text(a), Text(b));
-    }
 }

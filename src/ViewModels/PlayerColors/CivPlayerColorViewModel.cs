@@ -30,15 +30,11 @@ public class CivPlayerColorViewModel : ObservableViewModel
         get => _colorIndex;
         set
         {
-            if (_colorIndex == value)
+            if (Set(ref _colorIndex, value))
             {
-                return;
+                _colorBrush = null;
+                OnPropertyChanged(nameof(ColorBrush));
             }
-
-            _colorIndex = value;
-            _colorBrush = null;
-            OnPropertyChanged(nameof(ColorIndex));
-            OnPropertyChanged(nameof(ColorBrush));
         }
     }
 
@@ -48,10 +44,6 @@ public class CivPlayerColorViewModel : ObservableViewModel
     public Brush ColorBrush
     {
         get => _colorBrush ??= _colorBrushResolver(_colorIndex);
-        set
-        {
-            _colorBrush = value;
-            OnPropertyChanged(nameof(ColorBrush));
-        }
+        set => Set(ref _colorBrush, value);
     }
 }

@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using Microsoft.UI.Xaml.Media;
 using Windows.UI;
 
@@ -7,7 +6,7 @@ namespace Haruspis.ViewModels.PlayerColors;
 /// <summary>
 /// A player's number and base colour as offered in the civ mapping ComboBoxes.
 /// </summary>
-public class ColorOption : INotifyPropertyChanged
+public class ColorOption : ObservableViewModel
 {
     private Color _color;
     private SolidColorBrush? _brush;
@@ -17,8 +16,6 @@ public class ColorOption : INotifyPropertyChanged
         Number = number;
         _color = color;
     }
-
-    public event PropertyChangedEventHandler? PropertyChanged;
 
     public int Number { get; }
 
@@ -38,6 +35,6 @@ public class ColorOption : INotifyPropertyChanged
 
         _color = color.ObjectsColor;
         _brush = null;
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Brush)));
+        OnPropertyChanged(nameof(Brush));
     }
 }

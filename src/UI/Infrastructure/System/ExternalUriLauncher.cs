@@ -16,4 +16,16 @@ public static class ExternalUriLauncher
             Logger.Warning("No app opened {Uri}", uri);
         }
     }
+
+    /// <summary>
+    /// As LaunchAsync, but throws when no app opened the link, for a caller that waits on it (the
+    /// Discord sign-in would otherwise wait out its timeout).
+    /// </summary>
+    public static async Task LaunchOrThrowAsync(Uri uri)
+    {
+        if (!await Windows.System.Launcher.LaunchUriAsync(uri))
+        {
+            throw new InvalidOperationException($"No app opened {uri}.");
+        }
+    }
 }
