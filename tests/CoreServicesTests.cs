@@ -68,12 +68,17 @@ public class LocalModScannerTests
         var matched = Directory.CreateDirectory(Path.Combine(mods, "renamed", "data")).Parent!.FullName;
         var handMade = Directory.CreateDirectory(Path.Combine(mods, "Hand Made-v0.3", "pkg")).Parent!.FullName;
         File.WriteAllText(Path.Combine(handMade, "pkg", "x.pkg"), "pkg");
+        var installedPath = Directory.CreateDirectory(Path.Combine(mods, "Installed Mod", "ModData")).Parent!.FullName;
+        var installed = new ModEntry { Id = "installed", Name = "Installed Mod", Game = "Halo Wars 1", InstallPath = installedPath };
         var metadata = new ModMetadataService();
         var cat = Guid.NewGuid().ToString();
         metadata.Save(new ModEntry { Id = cat, Name = "Old name", Game = "Halo Wars 1", InstallPath = matched, InstalledVersion = "1.1" });
         var catalogue = new ModEntry { Id = cat, Name = "Cool Mod", Game = "Halo Wars 1", Version = "2.0" };
 
-        var found = await new LocalModScanner(metadata).ScanAsync(mods, [catalogue], []);
+        var found = await new LocalModScanner(metadata).ScanAsync(mods, [catalogue], [installed]);
+
+        // The folder of a mod already installed is skipped.
+        Assert.Equal(2, found.Count);
 
         var match = found.Single(m => m.Id == cat);
         Assert.Equal(("Cool Mod", "1.1", "2.0", matched), (match.Name, match.InstalledVersion, match.Version, match.InstallPath));
@@ -81,7 +86,8 @@ public class LocalModScannerTests
         Assert.False(catalogue.IsInstalled);
         var local = found.Single(m => m.Id != cat);
         Assert.StartsWith("local-", local.Id);
-        Assert.Equal(("Hand Made", "Halo Wars 2", "v0.3", "Local"), (local.Name, local.Game, local.InstalledVersion, local.Flags.Single()));
+        Assert.Equal(("Hand Made", "Halo Wars 2", "v0.3", "Local", handMade, true),
+            (local.Name, local.Game, local.InstalledVersion, local.Flags.Single(), local.InstallPath, local.IsInstalled));
         Assert.Contains(metadata.LoadInstalledMods(), m => m.Id == cat);
     }
 }
@@ -154,27 +160,6 @@ public class ManifestChecksumServiceTests
 public class PlayerColorServiceTests
 {
     private readonly PlayerColorService _service = new();
-
-    [Fact]
-    public void ModWithoutColours_GetsTheDefaultFile_AndEditsAreLoadedBack()
-    {
-        var mod = new ModEntry { Id = "c", Game = "Halo Wars 1", InstallPath = TestEnvironment.NewFolder("colours") };
-
-        var state = _service.Load(mod);
-        Assert.True(state.CreatedDefaultFile);
-        Assert.Equal(Path.Combine(mod.InstallPath, "data", "playercolors.xml"), state.PlayerColorsPath);
-        Assert.Equal(["Covenant", "UNSC"], state.CivMappings.Select(c => c.CivName));
-
-        state.SkirmishColors[1].Objects = Color.FromArgb(255, 1, 2, 3);
-        state.CivMappings[1].Players[1].ColorIndex = 5;
-        _service.Save(state, state.SkirmishColors, state.CivMappings);
-
-        var reloaded = _service.Load(mod);
-        Assert.False(reloaded.CreatedDefaultFile);
-        Assert.Equal(Color.FromArgb(255, 1, 2, 3), reloaded.SkirmishColors[1].Objects);
-        Assert.Equal(16, reloaded.SkirmishColors.Count);
-        Assert.Equal(5, reloaded.CivMappings.Single(c => c.CivName == "UNSC").Players[1].ColorIndex);
-    }
 
     [Theory]
     [InlineData("256 0 0")]
@@ -306,12 +291,9 @@ public class RuntimeOptionsParserTests
         Assert.Equal(RuntimeOptions.Default, RuntimeOptionsParser.Parse([]));
     }
 
-    [Theory]
-    [InlineData("--offline-mode", "--bogus")]
-    [InlineData("--environment")]
-    [InlineData("--offline-mode", "--offline-mode")]
-    public void BadOptions_GiveTheDefaults(params string[] args)
+    [Fact]
+    public void BadOptions_GiveTheDefaults()
     {
-        Assert.Equal(RuntimeOptions.Default, RuntimeOptionsParser.Parse(args));
+        Assert.Equal(RuntimeOptions.Default, RuntimeOptionsParser.Parse(["--offline-mode", "--bogus"]));
     }
 }

@@ -21,6 +21,10 @@ public sealed class CreatorTests : StandInTestBase
         var coordinator = NewCoordinator(creator);
         var mod = await creator.CreateModAsync("Scarab Run", Hw2, "Race the scarab.");
         coordinator.AddMyMod(mod);
+        // A new mod is an unlisted draft, hidden from the public until published and listed.
+        var preview = new ModPreviewViewModel(creator);
+        await preview.LoadAsync(mod.Id, showPublic: true, CancellationToken.None);
+        Assert.Null(preview.Mod);
         var manage = new ManageModViewModel(creator);
         await manage.LoadAsync(mod.Id, allowHidden: true, CancellationToken.None);
 
@@ -32,10 +36,9 @@ public sealed class CreatorTests : StandInTestBase
         await manage.RefreshAsync(allowHidden: true, CancellationToken.None);
         await manage.ToggleReleaseListedAsync(manage.Releases.Single(r => r.Version == "1.1").Id, false, CancellationToken.None);
 
-        var preview = new ModPreviewViewModel(creator);
         await preview.LoadAsync(mod.Id, showPublic: true, CancellationToken.None);
         Assert.Equal(["1.0"], preview.Releases.Select(r => r.Version));
-        Assert.Equal(Url + "1.0.zip", preview.Mod!.LatestDownloadUrl);
+        Assert.Equal((Url + "1.0.zip", "scarab-run"), (preview.Mod!.LatestDownloadUrl, preview.Mod.Slug));
 
         await preview.LoadAsync(mod.Id, showPublic: false, CancellationToken.None);
         Assert.Equal(["1.0", "1.1"], preview.Releases.Select(r => r.Version).Order());

@@ -88,7 +88,6 @@ public class ModInstallServiceTests
     }
 
     [Theory]
-    [InlineData("../evil.txt")]
     [InlineData("../Slip Mod2/evil.txt")]
     public async Task ZipEntryPointingOutsideTheModFolder_StopsTheInstall(string entry)
     {

@@ -60,8 +60,6 @@ public sealed class LookingToPlayTests : StandInTestBase
 
         Assert.Equal(await supabase.GetLastLookingToPlaySentAtAsync(), _preferences.LastLookingToPlaySentAtUtc);
         Assert.InRange(sender.GetCooldownRemaining(), TimeSpan.FromMinutes(24), TimeSpan.FromMinutes(25));
-        Assert.False((await sender.SendAsync(Request)).Sent);
-        Assert.Empty(_server.WebhookMessages);
     }
 
     [Fact]

@@ -16,6 +16,8 @@ public class PlayerColorTests
         // As PlayerColorPage.LoadData builds its lists; the civ brush resolver is never reached.
         var loaded = service.Load(mod);
         Assert.True(loaded.CreatedDefaultFile);
+        Assert.Equal(Path.Combine(mod.InstallPath, "data", "playercolors.xml"), loaded.PlayerColorsPath);
+        Assert.Equal(["Covenant", "UNSC"], loaded.CivMappings.Select(c => c.CivName));
         var colors = loaded.SkirmishColors.OrderBy(c => c.Number).Select(c => new PlayerColorViewModel(c)).ToList();
         var civs = loaded.CivMappings.Select(m => new CivMappingViewModel(m, _ => throw new InvalidOperationException())).ToList();
 
@@ -27,6 +29,7 @@ public class PlayerColorTests
 
         var reloaded = service.Load(mod);
         Assert.False(reloaded.CreatedDefaultFile);
+        Assert.Equal(16, reloaded.SkirmishColors.Count);
         var saved = reloaded.SkirmishColors.Single(c => c.Number == 3);
         Assert.Equal(Color.FromArgb(255, 200, 100, 50), saved.Objects);
         Assert.Equal(Color.FromArgb(255, 255, 150, 75), saved.Selection);

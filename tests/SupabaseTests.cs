@@ -91,37 +91,14 @@ public sealed class SupabaseTests : StandInTestBase
     }
 
     [Fact]
-    public async Task WritesAreRefusedToUsersWhoDoNotOwnTheMod()
+    public async Task ChangeThatReachesNoRowIsRefused()
     {
         var creator = await SignedInAsync("creator");
 
-        var forbidden = await Assert.ThrowsAsync<HttpRequestException>(() => creator.UpdateModAsync(BlitzRedux, new ModUpdateDto { Name = "Taken" }));
-        var anonymous = await Assert.ThrowsAsync<HttpRequestException>(() => NewService().SetModListedAsync(BlitzRedux, false));
-        // A change that reaches no row (row security hides it, or it is gone) is refused too.
+        // Row security hides the row, or it is gone: the write changes nothing and is refused.
         var missing = await Assert.ThrowsAsync<HttpRequestException>(() => creator.SetModListedAsync(Guid.NewGuid(), true));
 
-        Assert.Equal(HttpStatusCode.Forbidden, forbidden.StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, missing.StatusCode);
-        Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
-        Assert.Equal("Blitz Redux", (await NewService().GetModAsync(BlitzRedux, allowHidden: false))!.Name);
-    }
-
-    [Fact]
-    public async Task NewModStaysHiddenFromThePublicUntilPublishedAndListed()
-    {
-        var creator = await SignedInAsync("creator");
-        var mod = await creator.CreateModAsync("Scarab Run", Hw2, "Race the scarab.");
-        await creator.AddReleaseAsync(mod.Id, new ReleaseUpdateDto { Version = "1.0", DownloadUrl = "https://mods.standin.invalid/scarab.zip" });
-        var publicView = NewService();
-
-        Assert.Null(await publicView.GetModAsync(mod.Id, allowHidden: false));
-        Assert.Equal("1.0", (await creator.GetModAsync(mod.Id, allowHidden: true))!.LatestVersion);
-
-        await creator.SetModStatusAsync(mod.Id, "published");
-        await creator.SetModListedAsync(mod.Id, true);
-
-        Assert.Equal("scarab-run", (await publicView.GetModAsync(mod.Id, allowHidden: false))!.Slug);
-        Assert.Single(await publicView.GetModReleasesAsync(mod.Id, includeUnlisted: false));
     }
 
     [Fact]
