@@ -54,7 +54,7 @@ public class PreferencesAndPlaytimeTests
         new PlaytimeService().AddPlaySession(id, TimeSpan.FromMinutes(95.5));
 
         var playtime = new PlaytimeService().GetPlaytime(id);
-        Assert.Equal(TimeSpan.FromMinutes(95), playtime.TotalPlaytime);
+        Assert.Equal(TimeSpan.FromMinutes(95.5), playtime.TotalPlaytime);
         Assert.NotNull(playtime.LastPlayed);
     }
 }
@@ -182,7 +182,7 @@ public class PlayerColorServiceTests
 public class WorkshopServiceTests
 {
     private const string Html = "<!DOCTYPE html><html><body>Sign in</body></html>";
-    private const string SecondGameMods = "<mods xmlns=\"urn:x\"><mod id=\"b\"><name>Beta</name><icon>https://img.example/b.png</icon><version>2.1</version></mod></mods>";
+    private const string SecondGameMods = "<mods xmlns=\"urn:x\"><mod id=\"b\"><name>Beta</name><version>2.1</version></mod></mods>";
 
     /// <summary>
     /// Serves the given paths from a loopback HttpListener while LoadModsAsync runs against it.
@@ -227,7 +227,9 @@ public class WorkshopServiceTests
         Assert.Equal(baseUrl + "/img/a.png", alpha.IconUrl);
         Assert.Equal(baseUrl + "/files/a.zip", alpha.DownloadUrl);
         Assert.Equal(baseUrl + "/db/hw1/feeds/a.xml", alpha.PatchFeedUrl);
-        Assert.Equal(("Halo Wars 2", "2.1"), (mods[1].Game, mods[1].Version));
+        Assert.Equal(("Halo Wars 2", "2.1", baseUrl + "/db/hw2/feeds/b.xml"), (mods[1].Game, mods[1].Version, mods[1].PatchFeedUrl));
+        Assert.NotEmpty(mods[1].IconUrl);
+        Assert.NotEmpty(mods[1].BannerUrl);
     }
 
     [Fact]

@@ -35,6 +35,25 @@ public class PlayerColorTests
         Assert.Equal(Color.FromArgb(255, 255, 150, 75), saved.Selection);
         Assert.Equal(Color.FromArgb(255, 100, 50, 25), saved.Corpse);
         Assert.Equal(3, reloaded.CivMappings.Single(c => c.CivName == "Covenant").Players.Single(p => p.PlayerNumber == 2).ColorIndex);
+        Assert.Equal(Color.FromArgb(255, 0, 30, 200), reloaded.SpcColors.Single(c => c.Number == 2).Objects);
+    }
+
+    [Fact]
+    public void CivsRepeatedInTheFileLoadOnce_TheLaterWinning()
+    {
+        var service = new PlayerColorService();
+        var mod = new ModEntry { Name = "Repeats", InstallPath = TestEnvironment.NewFolder("playercolors-repeats") };
+        Directory.CreateDirectory(Path.Combine(mod.InstallPath, "data"));
+        File.WriteAllText(Path.Combine(mod.InstallPath, "data", "playercolors.xml"), """
+            <playerColors>
+              <civ><player num="1" color="2" />UNSC</civ>
+              <civ><player num="1" color="4" /><player num="1" color="5" />unsc</civ>
+            </playerColors>
+            """);
+
+        var loaded = service.Load(mod);
+
+        Assert.Equal(5, loaded.CivMappings.Single(c => c.CivName.Equals("UNSC", StringComparison.OrdinalIgnoreCase)).Players.Single(p => p.PlayerNumber == 1).ColorIndex);
     }
 
     [Fact]

@@ -153,6 +153,14 @@ public sealed class SupabaseTests : StandInTestBase
 
         Assert.Equal("Sergeant Forge", joined.Players.Single().DisplayName);
 
+        // The same user on a second client adds a meta to the same key; when that client leaves,
+        // the first one still plays.
+        using var secondClientPresence = new SupabaseRealtimeModPresenceService(Options());
+        await secondClientPresence.UpdateAsync(null, modId, tracker.CurrentSession, tracker.CurrentProfile, CancellationToken.None);
+        await NextAsync(changes, e => e.Count == 1);
+        await secondClientPresence.UpdateAsync(null, null, tracker.CurrentSession, tracker.CurrentProfile, CancellationToken.None);
+        Assert.Equal("Sergeant Forge", (await NextAsync(changes, _ => true)).Players.Single().DisplayName);
+
         await trackerPresence.UpdateAsync(null, null, tracker.CurrentSession, tracker.CurrentProfile, CancellationToken.None);
         Assert.Empty((await NextAsync(changes, e => e.Count == 0)).Players);
     }

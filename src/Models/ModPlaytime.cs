@@ -10,11 +10,11 @@ public class ModPlaytime
 
     public XElement ToXml()
     {
-        // Playtime is stored as whole minutes, truncated, so seconds are lost on each save; 90.9
-        // minutes becomes 90.
+        // Playtime is stored in minutes with their fraction, so sessions shorter than a minute
+        // still add up.
         return new XElement("mod",
             new XAttribute("id", ModId),
-            new XElement("totalPlaytimeMinutes", (int)TotalPlaytime.TotalMinutes),
+            new XElement("totalPlaytimeMinutes", TotalPlaytime.TotalMinutes),
             new XElement("lastPlayed", LastPlayed?.ToString("o") ?? string.Empty)
         );
     }
@@ -28,7 +28,7 @@ public class ModPlaytime
 
         // A missing element or an empty or non-numeric value reads as 0 or throws, and an empty
         // lastPlayed element leaves LastPlayed null.
-        int minutes = (int?)element.Element("totalPlaytimeMinutes") ?? 0;
+        double minutes = (double?)element.Element("totalPlaytimeMinutes") ?? 0;
         result.TotalPlaytime = TimeSpan.FromMinutes(minutes);
 
         var lastPlayedStr = (string?)element.Element("lastPlayed");

@@ -165,7 +165,8 @@ public class PlayerColorService
 
     /// <summary>
     /// Existing civ elements are dropped and rebuilt from civMappings. A civ present in the file
-    /// but absent from civMappings is therefore removed from the file.
+    /// but absent from civMappings is therefore removed from the file. The edited colours replace
+    /// the skirmish section; the campaign section keeps the colours loaded into state.
     /// </summary>
     public void Save(
         PlayerColorLoadResult state,
@@ -191,7 +192,7 @@ public class PlayerColorService
         var skirmishSection = EnsureSection(root, "skirmish");
         var spcSection = EnsureSection(root, "spc");
         ReplaceColorElements(skirmishSection, colors);
-        ReplaceColorElements(spcSection, colors);
+        ReplaceColorElements(spcSection, state.SpcColors);
 
         // Rebuilt civ elements are appended after every other child of the root, sorted by name
         // without regard to case.
@@ -274,7 +275,8 @@ public class PlayerColorService
             .Select(ParseCivMapping)
             .Where(m => m is not null)
             .Cast<CivColorMapping>()
-            .ToDictionary(m => m.CivName, m => m, StringComparer.OrdinalIgnoreCase)
+            .GroupBy(m => m.CivName, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.Last(), StringComparer.OrdinalIgnoreCase)
             ?? new Dictionary<string, CivColorMapping>(StringComparer.OrdinalIgnoreCase);
 
         var civ = new HashSet<string>(civNames, StringComparer.OrdinalIgnoreCase);
@@ -335,8 +337,8 @@ public class PlayerColorService
         // Math.Max(1, ...) keeps the modulo and clamp valid when there are no colours. In that
         // case every index becomes 0.
         var maxColorIndex = Math.Max(1, availableColors);
-        // This throws if one civ lists the same player number twice.
-        var byPlayer = mapping.Players.ToDictionary(p => p.PlayerNumber, p => p);
+        // If one civ lists the same player number twice, the later player wins.
+        var byPlayer = mapping.Players.GroupBy(p => p.PlayerNumber).ToDictionary(g => g.Key, g => g.Last());
         for (var i = 0; i < slots; i++)
         {
             if (!byPlayer.TryGetValue(i, out var player))

@@ -21,6 +21,7 @@ public sealed class SupabaseRealtimeModPresenceService : IDisposable
 
     private readonly SupabaseOptions _options;
     private readonly Dictionary<string, Dictionary<string, ModPresencePlayerInfo>> _presencePlayersByTopic = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, Dictionary<string, List<JsonElement>>> _presenceMetasByTopic = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _requestedTopics = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _joinedTopics = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _trackedTopics = new(StringComparer.OrdinalIgnoreCase);
@@ -168,14 +169,23 @@ public sealed class SupabaseRealtimeModPresenceService : IDisposable
 
         var socket = new ClientWebSocket();
         var endpoint = BuildRealtimeSocketUri();
-        await socket.ConnectAsync(endpoint, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await socket.ConnectAsync(endpoint, cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            socket.Dispose();
+            throw;
+        }
 
         _socket = socket;
         _connectionCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        // The loops capture the local socket rather than _socket, so each loop can tell whether it
-        // still owns the connection.
-        _readerTask = Task.Run(() => ReaderLoopAsync(socket, _connectionCts.Token));
-        _heartbeatTask = Task.Run(() => HeartbeatLoopAsync(socket, _connectionCts.Token));
+        // The loops capture the local socket and token rather than the fields, so each loop can
+        // tell whether it still owns the connection.
+        var connectionToken = _connectionCts.Token;
+        _readerTask = Task.Run(() => ReaderLoopAsync(socket, connectionToken));
+        _heartbeatTask = Task.Run(() => HeartbeatLoopAsync(socket, connectionToken));
 
         Logger.Information("Connected to Supabase realtime websocket ({Endpoint})", endpoint);
     }
@@ -315,6 +325,7 @@ public sealed class SupabaseRealtimeModPresenceService : IDisposable
         // Local state is dropped before the leave is sent, so a leave that cannot be sent on a
         // closed socket still leaves the bookkeeping consistent.
         _presencePlayersByTopic.Remove(topic);
+        _presenceMetasByTopic.Remove(topic);
         _joinedTopics.Remove(topic);
 
         foreach (var key in _joinRefs
@@ -412,12 +423,14 @@ public sealed class SupabaseRealtimeModPresenceService : IDisposable
         // is still parsed whole.
         var buffer = new byte[16 * 1024];
         var builder = new StringBuilder();
+        var decoder = Encoding.UTF8.GetDecoder();
 
         try
         {
             while (!cancellationToken.IsCancellationRequested && socket.State == WebSocketState.Open)
             {
                 builder.Clear();
+                decoder.Reset();
                 WebSocketReceiveResult result;
                 do
                 {
@@ -429,9 +442,10 @@ public sealed class SupabaseRealtimeModPresenceService : IDisposable
 
                     if (result.Count > 0)
                     {
-                        // Decoding each chunk separately can split a multi-byte UTF-8 character
-                        // that straddles a 16 KiB boundary.
-                        builder.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                        // The decoder keeps the bytes of a character that straddles a 16 KiB
+                        // boundary until the next frame completes it.
+                        var chars = new char[decoder.GetCharCount(buffer, 0, result.Count, result.EndOfMessage)];
+                        builder.Append(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage));
                     }
                 }
                 while (!result.EndOfMessage);
@@ -604,6 +618,9 @@ public sealed class SupabaseRealtimeModPresenceService : IDisposable
         // presence_state replaces the whole player set for the topic, whereas presence_diff only
         // patches it.
         _presencePlayersByTopic[topic] = ParsePresencePlayers(payload);
+        _presenceMetasByTopic[topic] = payload.EnumerateObject()
+            .GroupBy(p => p.Name, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => Metas(g.Last().Value), StringComparer.OrdinalIgnoreCase);
 
         if (!TopicBelongsToObservedMod(topic))
         {
@@ -626,15 +643,23 @@ public sealed class SupabaseRealtimeModPresenceService : IDisposable
             _presencePlayersByTopic[topic] = players;
         }
 
-        // Joins are applied before leaves, so a key that appears in both within one diff ends up
-        // removed.
+        if (!_presenceMetasByTopic.TryGetValue(topic, out var metasByKey))
+        {
+            metasByKey = new Dictionary<string, List<JsonElement>>(StringComparer.OrdinalIgnoreCase);
+            _presenceMetasByTopic[topic] = metasByKey;
+        }
+
+        // A key holds one meta per client. Joins add metas before leaves take theirs away by
+        // phx_ref, so a key is removed only when its last meta leaves, and a re-track that joins
+        // and leaves one key in a single diff keeps it.
         if (payload.TryGetProperty("joins", out var joins) && joins.ValueKind == JsonValueKind.Object)
         {
             foreach (var property in joins.EnumerateObject())
             {
                 if (!string.IsNullOrWhiteSpace(property.Name))
                 {
-                    players[property.Name] = ParsePresencePlayer(property.Name, property.Value);
+                    metasByKey[property.Name] = [.. metasByKey.GetValueOrDefault(property.Name) ?? [], .. Metas(property.Value)];
+                    players[property.Name] = ParsePresencePlayer(property.Name, WithMetas(metasByKey[property.Name]));
                 }
             }
         }
@@ -645,7 +670,18 @@ public sealed class SupabaseRealtimeModPresenceService : IDisposable
             {
                 if (!string.IsNullOrWhiteSpace(property.Name))
                 {
-                    players.Remove(property.Name);
+                    var leftRefs = Metas(property.Value).Select(m => GetOptionalString(m, "phx_ref")).ToHashSet();
+                    var remaining = (metasByKey.GetValueOrDefault(property.Name) ?? []).Where(m => !leftRefs.Contains(GetOptionalString(m, "phx_ref"))).ToList();
+                    if (remaining.Count == 0)
+                    {
+                        players.Remove(property.Name);
+                        metasByKey.Remove(property.Name);
+                    }
+                    else
+                    {
+                        metasByKey[property.Name] = remaining;
+                        players[property.Name] = ParsePresencePlayer(property.Name, WithMetas(remaining));
+                    }
                 }
             }
         }
@@ -671,6 +707,14 @@ public sealed class SupabaseRealtimeModPresenceService : IDisposable
 
         return players;
     }
+
+    private static List<JsonElement> Metas(JsonElement stateElement) =>
+        stateElement.ValueKind == JsonValueKind.Object && stateElement.TryGetProperty("metas", out var metas) && metas.ValueKind == JsonValueKind.Array
+            ? metas.EnumerateArray().Select(meta => meta.Clone()).ToList()
+            : [];
+
+    private static JsonElement WithMetas(List<JsonElement> metas) =>
+        JsonSerializer.SerializeToElement(new Dictionary<string, List<JsonElement>> { ["metas"] = metas });
 
     private static ModPresencePlayerInfo ParsePresencePlayer(string presenceKey, JsonElement stateElement)
     {
@@ -770,6 +814,7 @@ public sealed class SupabaseRealtimeModPresenceService : IDisposable
         _requestedTopics.Clear();
         _joinRefs.Clear();
         _presencePlayersByTopic.Clear();
+        _presenceMetasByTopic.Clear();
 
         connectionCts?.Cancel();
         connectionCts?.Dispose();

@@ -234,8 +234,8 @@ public class WorkshopService
         entry.BannerUrl = "https://www.toledoblade.com/image/2009/03/07/600x_q90_a4-3_cTCjpg/Halo-Wars-comes-up-short-in-popular-series.jpg";
     }
 
-    // When the icon is blank every field is re-read and the entry returns early with version
-    // 1.0.0, skipping the patch feed default below.
+    // When the icon is blank every field is re-read; the icon and a blank banner take the
+    // defaults, and the patch feed and version defaults below still apply.
     if (string.IsNullOrWhiteSpace(entry.IconUrl))
     {
         var name = GetElementValueIgnoreNamespace(modElement, "name");
@@ -252,13 +252,11 @@ public class WorkshopService
         entry.Game = string.IsNullOrWhiteSpace(game) ? gameFallback : game;
         entry.Platform = platform ?? string.Empty;
         entry.Creator = creator;
-        entry.BannerUrl = bannerUrl;
-        entry.IconUrl = iconUrl;
+        entry.BannerUrl = string.IsNullOrWhiteSpace(bannerUrl) ? entry.BannerUrl : bannerUrl;
+        entry.IconUrl = string.IsNullOrWhiteSpace(iconUrl) ? "https://cdn2.steamgriddb.com/icon/2c7b84fa30f0cea96a90729afe2970a0.ico" : iconUrl;
         entry.Description = description ?? string.Empty;
         entry.DownloadUrl = downloadUrl;
         entry.PatchFeedUrl = patchFeedUrl;
-        entry.Version = "1.0.0";
-        return entry;
     }
 
     if (string.IsNullOrWhiteSpace(entry.PatchFeedUrl))
