@@ -174,12 +174,18 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
             // built while the dialog is open.
             var progressDialogTask = progressDialog.ShowAsync();
 
-            var report = await _manifestChecksumService.BuildModReportAsync(_selectedMod);
-
-            // Hide is called even if the user already closed the dialog with "Hide"; the shown
-            // task is awaited before the next dialog opens.
-            progressDialog.Hide();
-            await progressDialogTask;
+            ModChecksumReport report;
+            try
+            {
+                report = await _manifestChecksumService.BuildModReportAsync(_selectedMod);
+            }
+            finally
+            {
+                // Hide is called even if the user already closed the dialog with "Hide", or the
+                // report failed; the shown task is awaited before the next dialog opens.
+                progressDialog.Hide();
+                await progressDialogTask;
+            }
 
             await ShowModVerificationDialogAsync(report);
         }

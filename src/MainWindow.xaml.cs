@@ -289,8 +289,12 @@ public sealed partial class MainWindow
         // Write per-mod metadata
         _metadataService.Save(clone);
 
-        // Back-propagate the metadata path to the caller's entry.
+        // Back-propagate the metadata path to the caller's entry and the stored record.
         mod.MetadataPath = clone.MetadataPath;
+        if (existingMod != null)
+        {
+            existingMod.MetadataPath = clone.MetadataPath;
+        }
 
         // Preferences are saved after the metadata save, so the MetadataPath copied back above is
         // filled in by then.

@@ -69,8 +69,17 @@ public sealed partial class ManageModWindow : Window
         await RefreshAndNotifyAsync();
     }
 
-    private async void Refresh_Click(object sender, RoutedEventArgs e) =>
-        await _viewModel.RefreshAsync(allowHidden: true, _viewCts.Token);
+    private async void Refresh_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            await _viewModel.RefreshAsync(allowHidden: true, _viewCts.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            // Window closed; ignore cancellation during refresh.
+        }
+    }
 
     private void Visualize_Click(object sender, RoutedEventArgs e)
     {
@@ -363,10 +372,11 @@ public sealed partial class ManageModWindow : Window
         try
         {
             // Cancellation happens only when the window closes. DataChanged is then skipped,
-            // because a refresh that did not finish has nothing new to report.
+            // because a refresh that did not finish has nothing new to report. A call that ends
+            // after the close finds the token source already disposed.
             await _viewModel.RefreshAsync(allowHidden: true, _viewCts.Token);
         }
-        catch (OperationCanceledException)
+        catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException)
         {
             // Window closed; ignore cancellation during refresh.
             return;

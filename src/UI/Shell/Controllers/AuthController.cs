@@ -150,12 +150,12 @@ internal sealed class AuthController
         {
             await _supabaseService.InitializeAsync();
             await _loadDiscordLtpConfigurationAsync();
-            _updateSupabaseDiagnostics(_getLastSupabaseModCount());
-            // Here diagnostics and moderator features update before the mods reload, so the
-            // diagnostics count can come from an earlier load.
+            // Moderator features update before the mods reload; diagnostics read the mod count
+            // after both loads, so they show the count from those loads.
             _updateModeratorFeatures();
             await _workshopCoordinator.LoadMyModsAsync();
             await _workshopCoordinator.LoadModerationModsAsync();
+            _updateSupabaseDiagnostics(_getLastSupabaseModCount());
         }
         catch (Exception ex)
         {
