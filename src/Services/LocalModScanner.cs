@@ -125,12 +125,12 @@ public class LocalModScanner
             yield break;
 
         var visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var queue = new Stack<(string Path, int Depth)>();
-        queue.Push((normalizedRoot, 0));
+        var stack = new Stack<(string Path, int Depth)>();
+        stack.Push((normalizedRoot, 0));
 
-        while (queue.Count > 0)
+        while (stack.Count > 0)
         {
-            var (current, depth) = queue.Pop();
+            var (current, depth) = stack.Pop();
             var normalized = SafeFullPath(current);
             if (string.IsNullOrWhiteSpace(normalized) || !visited.Add(normalized))
                 continue;
@@ -158,7 +158,7 @@ public class LocalModScanner
                 if (ShouldSkipSubfolder(child))
                     continue;
 
-                queue.Push((child, depth + 1));
+                stack.Push((child, depth + 1));
             }
         }
     }
@@ -215,7 +215,7 @@ public class LocalModScanner
         }
 
         var normalizedFolder = Normalize(folderName);
-        var normalizedFolderName = Normalize(StripVersion(folderName));
+        var normalizedUnversionedFolder = Normalize(StripVersion(folderName));
         if (metadata != null && !string.IsNullOrWhiteSpace(metadata.Name))
         {
             var normalizedMetadata = Normalize(metadata.Name);
@@ -225,7 +225,7 @@ public class LocalModScanner
         }
 
         return workshopMods.FirstOrDefault(m =>
-            string.Equals(Normalize(m.Name), normalizedFolderName, StringComparison.OrdinalIgnoreCase) ||
+            string.Equals(Normalize(m.Name), normalizedUnversionedFolder, StringComparison.OrdinalIgnoreCase) ||
             string.Equals(Normalize(m.Name), normalizedFolder, StringComparison.OrdinalIgnoreCase) ||
 
             string.Equals(Normalize(m.Id), normalizedFolder, StringComparison.OrdinalIgnoreCase));

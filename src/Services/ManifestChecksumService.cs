@@ -15,12 +15,7 @@ public sealed class ManifestChecksumService
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "Halo Wars",
         ManifestFileName);
-    private static readonly string StoreManifestPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "Packages",
-        "Microsoft.BulldogThreshold_8wekyb3d8bbwe",
-        "LocalState",
-        ManifestFileName);
+    private static readonly string StoreManifestPath = Path.Combine(ModInstallService.StoreLocalState, ManifestFileName);
 
     public IReadOnlyList<string> GetKnownManifestPaths()
     {

@@ -93,12 +93,11 @@ namespace Haruspis.Services
             Directory.CreateDirectory(installRoot);
 
             var targetFolder = Path.Combine(installRoot, Sanitize(mod.Name, mod.Id));
-            var stagingFolder = targetFolder;
 
             // Any earlier copy of this mod is removed so leftovers from a previous version do not
             // survive the new install. Failures here are swallowed, so old files can remain beside
             // the new ones.
-            DeleteDirectorySafe(stagingFolder);
+            DeleteDirectorySafe(targetFolder);
 
             // Only a downloaded file is deleted afterwards; a folder source is copied and kept.
             var shouldDeleteDownload = File.Exists(downloadedPath);
@@ -111,7 +110,7 @@ namespace Haruspis.Services
                     {
                         // Extraction is synchronous, so it runs on the thread pool to keep the
                         // caller's thread free; the token is also checked between entries and buffers.
-                        await Task.Run(() => ExtractArchiveAsync(downloadedPath, stagingFolder, progress, cancellationToken), cancellationToken).ConfigureAwait(false);
+                        await Task.Run(() => ExtractArchive(downloadedPath, targetFolder, progress, cancellationToken), cancellationToken).ConfigureAwait(false);
                     }
                     catch (UnauthorizedAccessException)
                     {
@@ -126,16 +125,16 @@ namespace Haruspis.Services
                 {
                     shouldDeleteDownload = false;
                     Logger.Information("Replacing {TargetFolder} with contents of {Source}", targetFolder, downloadedPath);
-                    DeleteDirectorySafe(stagingFolder);
-                    CopyDirectory(downloadedPath, stagingFolder);
+                    DeleteDirectorySafe(targetFolder);
+                    CopyDirectory(downloadedPath, targetFolder);
                 }
                 else
                 {
-                    Directory.CreateDirectory(stagingFolder);
+                    Directory.CreateDirectory(targetFolder);
                     var fileName = Path.GetFileName(downloadedPath);
                     if (!string.IsNullOrWhiteSpace(fileName))
                     {
-                        var destination = Path.Combine(stagingFolder, fileName);
+                        var destination = Path.Combine(targetFolder, fileName);
                         Logger.Information("Copying downloaded file {Source} to {Destination}", downloadedPath, destination);
                         try
                         {
@@ -240,7 +239,7 @@ namespace Haruspis.Services
         /// Unpacks every entry into destination with one running percent across all entries.
         /// Directory entries have an empty Name and only create their folder.
         /// </summary>
-        private static void ExtractArchiveAsync(string zipPath, string destination, IProgress<double>? progress, CancellationToken cancellationToken)
+        private static void ExtractArchive(string zipPath, string destination, IProgress<double>? progress, CancellationToken cancellationToken)
         {
             using var archive = ZipFile.OpenRead(zipPath);
             Directory.CreateDirectory(destination);
@@ -444,7 +443,7 @@ namespace Haruspis.Services
         {
             if (!string.IsNullOrWhiteSpace(mod.Platform))
             {
-                return mod.Platform!;
+                return mod.Platform;
             }
 
             return platformPreference;
@@ -559,7 +558,7 @@ namespace Haruspis.Services
             return Directory.Exists(modData) ? modData : root;
         }
 
-        private static void WriteManifest(string targetPath, string manifestPath)
+        private static void WriteManifest(string modDataPath, string manifestPath)
         {
             var manifestDir = Path.GetDirectoryName(manifestPath);
             if (!string.IsNullOrWhiteSpace(manifestDir))
@@ -567,7 +566,7 @@ namespace Haruspis.Services
                 Directory.CreateDirectory(manifestDir);
             }
 
-            File.WriteAllText(manifestPath, targetPath);
+            File.WriteAllText(manifestPath, modDataPath);
         }
 
         public void ClearManifest(string platform, string? installPath = null)

@@ -279,15 +279,15 @@ public class PlayerColorService
             .ToDictionary(g => g.Key, g => g.Last(), StringComparer.OrdinalIgnoreCase)
             ?? new Dictionary<string, CivColorMapping>(StringComparer.OrdinalIgnoreCase);
 
-        var civ = new HashSet<string>(civNames, StringComparer.OrdinalIgnoreCase);
+        var allCivNames = new HashSet<string>(civNames, StringComparer.OrdinalIgnoreCase);
         foreach (var parsedName in parsedMappings.Keys)
-            civ.Add(parsedName);
+            allCivNames.Add(parsedName);
 
         foreach (var fallbackName in fallback.Select(f => f.CivName))
-            civ.Add(fallbackName);
+            allCivNames.Add(fallbackName);
 
-        if (!civ.Any())
-            civ.UnionWith(["UNSC", "Covenant"]);
+        if (!allCivNames.Any())
+            allCivNames.UnionWith(["UNSC", "Covenant"]);
 
         // The slot count is one past the highest player number in the file, but never below
         // DefaultPlayerSlots. Players up to num 11 give 12 slots. With no players at all,
@@ -301,7 +301,7 @@ public class PlayerColorService
                 .Max() + 1);
 
         var normalized = new List<CivColorMapping>();
-        foreach (var name in civ.OrderBy(n => n, StringComparer.OrdinalIgnoreCase))
+        foreach (var name in allCivNames.OrderBy(n => n, StringComparer.OrdinalIgnoreCase))
         {
             if (string.Equals(name, "Gaia", StringComparison.OrdinalIgnoreCase))
                 continue;
@@ -336,7 +336,7 @@ public class PlayerColorService
 
         // Math.Max(1, ...) keeps the modulo and clamp valid when there are no colours. In that
         // case every index becomes 0.
-        var maxColorIndex = Math.Max(1, availableColors);
+        var colorCount = Math.Max(1, availableColors);
         // If one civ lists the same player number twice, the later player wins.
         var byPlayer = mapping.Players.GroupBy(p => p.PlayerNumber).ToDictionary(g => g.Key, g => g.Last());
         for (var i = 0; i < slots; i++)
@@ -346,13 +346,13 @@ public class PlayerColorService
                 player = new CivPlayerColor
                 {
                     PlayerNumber = i,
-                    ColorIndex = i % maxColorIndex
+                    ColorIndex = i % colorCount
                 };
             }
 
             // Out-of-range indices are pulled to the nearest end. With 16 colours, -2 becomes 0
             // and 20 becomes 15.
-            player.ColorIndex = Math.Clamp(player.ColorIndex, 0, maxColorIndex - 1);
+            player.ColorIndex = Math.Clamp(player.ColorIndex, 0, colorCount - 1);
             normalized.Players.Add(new CivPlayerColor
             {
                 PlayerNumber = player.PlayerNumber,

@@ -30,8 +30,6 @@ public sealed class SupabaseMappingService
             icon = "https://cdn2.steamgriddb.com/icon/2c7b84fa30f0cea96a90729afe2970a0.ico";
         }
 
-        var description = mod.Description;
-
         // A missing version becomes an empty string; an unusable download URL also becomes empty
         // through ResolveAssetUrl.
         var latestVersion = mod.LatestVersion ?? string.Empty;
@@ -46,7 +44,7 @@ public sealed class SupabaseMappingService
             Platform = ResolvePlatformName(mod.PlatformId),
             BannerUrl = banner,
             IconUrl = icon,
-            Description = description ?? string.Empty,
+            Description = mod.Description ?? string.Empty,
             HomepageUrl = ResolveAssetUrl(mod.HomepageUrl),
             DownloadUrl = downloadUrl,
             PatchFeedUrl = string.Empty,
