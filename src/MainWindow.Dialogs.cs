@@ -13,7 +13,6 @@ using Haruspis.Models;
 using Haruspis.Services;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.ApplicationModel.DataTransfer;
-using Windows.Foundation;
 
 namespace Haruspis
 {
@@ -201,16 +200,12 @@ namespace Haruspis
             // Cap the dialog at 2800 by 1000 but leave a 20-pixel margin on each side of the
             // window, e.g. a 1280-wide window gives 1240. Min and Max are set equal so the dialog
             // keeps that fixed size.
-            double b = 2800.0;
-            Rect bounds = this.Bounds;
-            double minWidth = Math.Min(b, bounds.Width - 40.0);
-            double b2 = 1000.0;
-            Rect bounds2 = this.Bounds;
-            double minHeight = Math.Min(b2, bounds2.Height - 40.0);
-            contentDialog.MinWidth = minWidth;
-            contentDialog.MaxWidth = minWidth;
-            contentDialog.MinHeight = minHeight;
-            contentDialog.MaxHeight = minHeight;
+            double dialogWidth = Math.Min(2800.0, this.Bounds.Width - 40.0);
+            double dialogHeight = Math.Min(1000.0, this.Bounds.Height - 40.0);
+            contentDialog.MinWidth = dialogWidth;
+            contentDialog.MaxWidth = dialogWidth;
+            contentDialog.MinHeight = dialogHeight;
+            contentDialog.MaxHeight = dialogHeight;
             contentDialog.HorizontalAlignment = HorizontalAlignment.Center;
             contentDialog.VerticalAlignment = VerticalAlignment.Center;
             await contentDialog.ShowAsync();
@@ -237,10 +232,9 @@ namespace Haruspis
 
             // The placeholder text goes only into the text box; the clipboard below always uses
             // the raw AggregateHash.
-            string text = (string.IsNullOrWhiteSpace(report.AggregateHash) ? "No hash generated." : report.AggregateHash);
             TextBox textBox = new TextBox
             {
-                Text = text,
+                Text = string.IsNullOrWhiteSpace(report.AggregateHash) ? "No hash generated." : report.AggregateHash,
                 IsReadOnly = true,
                 FontSize = 16.0,
                 FontWeight = FontWeights.SemiBold,

@@ -270,10 +270,10 @@ public sealed partial class MainWindow
 
         if (bannerImage != null)
         {
-            var image = string.IsNullOrWhiteSpace(mod.BannerUrl)
+            var bannerUri = string.IsNullOrWhiteSpace(mod.BannerUrl)
                 ? "https://www.toledoblade.com/image/2009/03/07/600x_q90_a4-3_cTCjpg/Halo-Wars-comes-up-short-in-popular-series.jpg"
                 : mod.BannerUrl;
-            bannerImage.Source = new BitmapImage(new Uri(image));
+            bannerImage.Source = new BitmapImage(new Uri(bannerUri));
         }
 
         var playtime = _playtimeService.GetPlaytime(mod.Id);
@@ -340,13 +340,13 @@ public sealed partial class MainWindow
 
         if (LibraryBackdropImage != null)
         {
-            var imageSource = string.IsNullOrWhiteSpace(mod.BannerUrl)
+            var backdropUri = string.IsNullOrWhiteSpace(mod.BannerUrl)
                 ? "ms-appx:///Assets/spartan_01_d.png"
                 : mod.BannerUrl;
             // The URI is recorded before the source is assigned so later code can tell which
             // backdrop request is the latest.
-            _pendingBackdropUri = imageSource;
-            var source = new BitmapImage(new Uri(imageSource))
+            _pendingBackdropUri = backdropUri;
+            var source = new BitmapImage(new Uri(backdropUri))
             {
                 DecodePixelWidth = 1600
             };

@@ -37,7 +37,7 @@ public class GameMenuItem
     public string DisplayName => Name;
 }
 
-public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
+public sealed partial class MainWindow
 {
     /// <summary>
     /// Outcomes of a library scan: the path was not usable, the scan threw, it found nothing, or it

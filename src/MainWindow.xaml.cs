@@ -227,7 +227,7 @@ public sealed partial class MainWindow
     /// <summary>
     /// Builds a synthetic "Base" entry from the stock registry content.
     /// </summary>
-    private ModEntry? CreateBaseEntry(string gameName, string? includePlatform)
+    private ModEntry? CreateBaseEntry(string gameName, string? platform)
     {
         // The first workshop entry for the game marked with a "Base" flag or a base id wins; if
         // the registry has not loaded, no base entry is built.
@@ -241,17 +241,17 @@ public sealed partial class MainWindow
             return null;
         }
 
-        var source = baseMod.Clone();
-        source.IsInstalled = true;
-        source.HasUpdate = false;
-        source.Platform = includePlatform ?? source.Platform;
+        var entry = baseMod.Clone();
+        entry.IsInstalled = true;
+        entry.HasUpdate = false;
+        entry.Platform = platform ?? entry.Platform;
         // If the registry entry has no flags, the synthetic entry gets ["Base"] so it still counts
         // as base content; otherwise the list is shared with the registry entry.
-        source.Flags = baseMod.Flags.Count > 0 ? baseMod.Flags : ["Base"];
+        entry.Flags = baseMod.Flags.Count > 0 ? baseMod.Flags : ["Base"];
         // The URLs are cleared so the synthetic entry offers no download or patch feed.
-        source.DownloadUrl = string.Empty;
-        source.PatchFeedUrl = string.Empty;
-        return source;
+        entry.DownloadUrl = string.Empty;
+        entry.PatchFeedUrl = string.Empty;
+        return entry;
     }
 
     /// <summary>
@@ -330,14 +330,14 @@ public sealed partial class MainWindow
     /// </summary>
     /// <param name="name">The display name of the game.</param>
     /// <param name="id">The unique game ID.</param>
-    /// <param name="includePlatform">The platform to assign to the base entry, if any.</param>
+    /// <param name="platform">The platform to assign to the base entry, if any.</param>
     /// <returns>A GameMenuItem containing the base entry and installed mods.</returns>
-    private GameMenuItem CreateGameMenu(string name, string id, string? includePlatform = null)
+    private GameMenuItem CreateGameMenu(string name, string id, string? platform = null)
     {
         var mods = new List<ModEntry>();
 
         // Always include the game's base content when it exists in the registry.
-        var baseEntry = CreateBaseEntry(name, includePlatform);
+        var baseEntry = CreateBaseEntry(name, platform);
         if (baseEntry != null)
         {
             // The base entry, when present, is always the first item in the game's list.
