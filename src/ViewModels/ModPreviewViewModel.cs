@@ -44,7 +44,7 @@ public sealed class ModPreviewViewModel : ObservableViewModel
         {
             var mod = await _supabaseService.GetModAsync(modId, allowHidden: !showPublic, token);
             var releases = mod is null
-                ? (IReadOnlyList<SupabaseModRelease>)Array.Empty<SupabaseModRelease>()
+                ? Array.Empty<SupabaseModRelease>()
                 : await _supabaseService.GetModReleasesAsync(modId, includeUnlisted: !showPublic, token);
             if (version != _loadVersion)
             {

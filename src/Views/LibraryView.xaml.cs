@@ -36,8 +36,8 @@ public sealed partial class LibraryView : UserControl
   private bool _activityItemsHooked;
   private ScrollViewer? _modsListScrollViewer;
 
-  public event global::Windows.Foundation.TypedEventHandler<global::Microsoft.UI.Xaml.Controls.ListView, global::Microsoft.UI.Xaml.Controls.ItemClickEventArgs> ModsListItemClick;
-  public event global::Windows.Foundation.TypedEventHandler<object, global::Microsoft.UI.Xaml.Input.RightTappedRoutedEventArgs> ModItemRightTapped;
+  public event TypedEventHandler<ListView, ItemClickEventArgs> ModsListItemClick;
+  public event TypedEventHandler<object, RightTappedRoutedEventArgs> ModItemRightTapped;
   public event RoutedEventHandler ModContextUninstallRequested;
   public event RoutedEventHandler EmptyMenuPreferencesRequested;
   public event RoutedEventHandler PlayRequested;
@@ -51,7 +51,7 @@ public sealed partial class LibraryView : UserControl
   public event RoutedEventHandler LookingToPlayRequested;
   public event SelectionChangedEventHandler LookingToPlaySelectionChanged;
   public event RoutedEventHandler LookingToPlayInfoRequested;
-  public event global::Windows.Foundation.TypedEventHandler<object, global::Microsoft.UI.Xaml.Controls.ItemClickEventArgs> ActivityItemClickRequested;
+  public event TypedEventHandler<object, ItemClickEventArgs> ActivityItemClickRequested;
 
   public LibraryView()
   {

@@ -81,7 +81,7 @@ public sealed partial class ManageModWindow : Window
         }
     }
 
-    private void Visualize_Click(object sender, RoutedEventArgs e)
+    private void Preview_Click(object sender, RoutedEventArgs e)
     {
         if (_viewModel.Mod is null) return;
         var preview = new PreviewWindow(_supabaseService, _viewModel.Mod.Id);
@@ -157,7 +157,7 @@ public sealed partial class ManageModWindow : Window
         Close();
     }
     
-    private async void EditRelease_Click(object sender, RoutedEventArgs e)
+    private void EditRelease_Click(object sender, RoutedEventArgs e)
     {
         if (sender is FrameworkElement fe && fe.Tag is SupabaseModRelease release)
         {

@@ -443,8 +443,8 @@ public sealed partial class PlayerColorPage : UserControl
     /// </summary>
     private Brush ResolveColorBrush(int colorIndex)
     {
-        var entry = _colorOptions.FirstOrDefault(c => c.Number == colorIndex);
-        if (entry?.Brush is Brush brush)
+        var option = _colorOptions.FirstOrDefault(c => c.Number == colorIndex);
+        if (option?.Brush is Brush brush)
         {
             return brush;
         }
@@ -489,7 +489,7 @@ public sealed partial class PlayerColorPage : UserControl
     /// </summary>
     private void BuildPalette()
     {
-        var swatches = new[]
+        var colors = new[]
         {
             Windows.UI.Color.FromArgb(255, 28, 156, 214),
             Windows.UI.Color.FromArgb(255, 203, 67, 53),
@@ -510,9 +510,9 @@ public sealed partial class PlayerColorPage : UserControl
         };
 
         _palette.Clear();
-        foreach (var swatch in swatches)
+        foreach (var color in colors)
         {
-            _palette.Add(new PaletteSwatch(swatch));
+            _palette.Add(new PaletteSwatch(color));
         }
     }
 

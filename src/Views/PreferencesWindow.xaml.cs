@@ -155,8 +155,7 @@ public sealed partial class PreferencesWindow : Window
 		bool isStore = PlatformStore.IsChecked == true && PlatformSteam.IsChecked != true;
 		if (isStore)
 		{
-			var storePath = ModsPathService.GetHaloWars1StoreLocalStatePath();
-			ModsPathBox.Text = storePath;
+			ModsPathBox.Text = ModsPathService.GetHaloWars1StoreLocalStatePath();
 		}
 
 		ModsPathBox.IsEnabled = !isStore;

@@ -108,8 +108,7 @@ public sealed partial class SetupPage : UserControl
 
         if (isStore)
         {
-            string storePath = ModsPathService.GetHaloWars1StoreLocalStatePath();
-            ModsPathBox.Text = storePath;
+            ModsPathBox.Text = ModsPathService.GetHaloWars1StoreLocalStatePath();
         }
 
         ModsPathBox.IsEnabled = !isStore;

@@ -127,8 +127,7 @@ public sealed partial class SetupWindow : Window
 
         if (isStore)
         {
-            string storePath = ModsPathService.GetHaloWars1StoreLocalStatePath();
-            ModsPathBox.Text = storePath;
+            ModsPathBox.Text = ModsPathService.GetHaloWars1StoreLocalStatePath();
         }
 
         ModsPathBox.IsEnabled = !isStore;

@@ -50,7 +50,7 @@ namespace Haruspis.Views
             // images after each filter change, and each of them must be counted by listeners.
             // Climbs from the opened image to an enclosing element so that FindName can reach the
             // CardBackdrop and CardOverlay borders declared beside it in the card template.
-            var container = FindAncestor<Microsoft.UI.Xaml.FrameworkElement>(sender as Microsoft.UI.Xaml.DependencyObject ?? null);
+            var container = FindAncestor<FrameworkElement>(sender as DependencyObject);
             if (container == null) return;
 
             if (container.FindName("CardBackdrop") is Border backdrop)
